@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using MileZo.Caching.Redis;
-using MileZo.WebApp.Extensions;
 using MileZo.WebApp.Hosting;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Distributed;
@@ -26,6 +25,7 @@ namespace MileZo.WebApp
             var configProvider = appContext.Configuration.GetValue<string>("GlobalCache:Provider") ?? "Memory";
             if (configProvider.Equals("redis", StringComparison.OrdinalIgnoreCase))
             {
+                services.AddSingleton<IRedisStore, RedisStore>();
                 services.AddStackExchangeRedisCache(options =>
                 {
                     var configurationOptions = SolroVanContexts.Context.RootServiceProvider

@@ -18,7 +18,7 @@ namespace MileZo.WebApp
                 var typeFinder = appContext.TypeFinder;
 
                 services.AddHttpContextAccessor();
-                services.RegisterCache(appContext.Configuration);
+                services.AddAgileLasDefaultDataProtection(appContext);
 
                 MvcBuilderCreateFunc ??=
                     (serviceCollection, action) => serviceCollection.AddControllers(action);

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using MileZo.WorkContexts.Extensions;
 
 namespace MileZo.WorkContexts
 {
@@ -22,7 +23,7 @@ namespace MileZo.WorkContexts
         /// </summary>
         public async Task InvokeAsync(HttpContext context)
         {
-            context.RequestServices.AttachWorkContextForCurrentScope();
+            context.RequestServices.InitWorkContextOnCurrentScope();
 
             await _next.Invoke(context);
 

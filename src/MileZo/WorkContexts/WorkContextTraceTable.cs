@@ -1,4 +1,4 @@
-using TorroLor;
+using static MileZo.SolroVanContexts;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

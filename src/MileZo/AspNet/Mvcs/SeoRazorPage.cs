@@ -8,3 +8,10 @@ namespace MileZo.AspNet.Mvcs;
 public abstract class SeoRazorPage : SeoRazorPage<object>
 {
 }
+
+/// <summary>
+/// Base of the application's Razor pages with a typed model.
+/// </summary>
+public abstract class SeoRazorPage<TModel> : RazorPage<TModel>
+{
+}

@@ -2,6 +2,7 @@ using MileZo.AspNet.WebApis.Filters;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Filters;
 using System.Reflection;
 
 namespace MileZo.AspNet.WebApis;
@@ -14,7 +15,7 @@ internal static class ApiEnvelopeConventions
     /// </summary>
     public const int TransportStatusCode = StatusCodes.Status200OK;
 
-    public static bool ShouldUseUnifiedTransportStatus(HttpContext httpContext)
+    public static bool ShouldUseUnifiedTransportStatus(this HttpContext httpContext)
     {
         ArgumentNullException.ThrowIfNull(httpContext);
 
@@ -30,7 +31,7 @@ internal static class ApiEnvelopeConventions
         return ShouldUseUnifiedTransportStatus(actionDescriptor, httpContext.Request.Path.Value);
     }
 
-    public static bool ShouldUseUnifiedTransportStatus(ControllerActionDescriptor actionDescriptor, string? requestPath)
+    public static bool ShouldUseUnifiedTransportStatus(this ControllerActionDescriptor actionDescriptor, string? requestPath)
     {
         ArgumentNullException.ThrowIfNull(actionDescriptor);
 
@@ -54,6 +55,25 @@ internal static class ApiEnvelopeConventions
     public static bool IsApiPath(string? path)
     {
         return HasPathPrefix(path, "/api");
+    }
+
+    public static bool IsApiRequest(this HttpRequest request)
+    {
+        return IsApiPath(request.Path.Value);
+    }
+
+    /// <summary>
+    /// The attributes of type T on the controller class, then those on the action method.
+    /// </summary>
+    public static IEnumerable<T> GetControllerAndActionAttributes<T>(this ActionExecutingContext context) where T : Attribute
+    {
+        if (context.ActionDescriptor is not ControllerActionDescriptor actionDescriptor)
+        {
+            return [];
+        }
+
+        return actionDescriptor.ControllerTypeInfo.GetCustomAttributes<T>(inherit: true)
+            .Concat(actionDescriptor.MethodInfo.GetCustomAttributes<T>(inherit: true));
     }
 
     public static bool IsInternalApiPath(string? path)

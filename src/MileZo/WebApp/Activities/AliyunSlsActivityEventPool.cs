@@ -1,5 +1,4 @@
 using MileZo.WebApp.Activities;
-using MileZo.Commons.Logging;
 using MileZo.WebApp;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using MileZo.Boosting.Caching;
-using MileZo.Boosting.IO;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Serilog;

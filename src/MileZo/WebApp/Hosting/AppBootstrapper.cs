@@ -1,6 +1,7 @@
 using MileZo.Caching;
 using MileZo.TypeFinders;
-using MileZo.WebApp.Redis;
+using MileZo.Infrastructure;
+using MileZo.WebApp.Logging;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -167,6 +168,95 @@ namespace MileZo.WebApp.Hosting
         }
 
         internal static void jc(string message) => Logger.LogCritical(message);
+
+        /// <summary>
+        /// Builds the application from the options and runs it until shutdown or cancellation;
+        /// returns 0, or 1 when anything fails.
+        /// </summary>
+        public static Task<int> RunAsync<TApplicationOptions>(string[] args,
+            ApplicationStartupOptions<TApplicationOptions> startupOptions = null,
+            CancellationToken cancellationToken = default) where TApplicationOptions : AppBuildOptions, new()
+        {
+            var options = new TApplicationOptions();
+            startupOptions?.ApplicationBuildOptions?.Invoke(options);
+
+            return SafeStartAsync(async (logger, token) =>
+            {
+                var builder = WebApplication.CreateBuilder(options.AspNetWebApplicationOptions ?? new WebApplicationOptions { Args = args });
+                var context = new AppBuildContext
+                {
+                    AppContext = SolroVanContexts.Context,
+                    TypeFinder = new DefaultTypeFinder(options.TypeFinderAssemblyScanPattern),
+                    Configuration = builder.Configuration,
+                    HostEnvironment = builder.Environment,
+                    BootstrapLogger = logger
+                };
+                context.Validate();
+                Singleton<AppBuildOptions>.Instance = options;
+                Singleton<AppBuildContext>.Instance = context;
+                Singleton<ITypeFinder>.Instance = context.TypeFinder;
+
+                if (options.UseThreadPoolOptimization)
+                {
+                    ThreadPool.SetMinThreads(options.WorkThreadCount, options.CompletionPortThreadCount);
+                }
+
+                if (options.IsEnableDiagnosticActivity)
+                {
+                    Activity.DefaultIdFormat = options.ActivityConfiguration.DefaultIdFormat;
+                    Activity.ForceDefaultIdFormat = options.ActivityConfiguration.ForceDefaultIdFormat;
+                    ActivitySource.AddActivityListener(options.ActivityConfiguration.DefaultActivityListener);
+                }
+
+                if (options.UseAutofacContainer)
+                {
+                    builder.Host.UseServiceProviderFactory(new AppServcieProviderFactory());
+                }
+
+                if (options.UseSerilogProvider)
+                {
+                    builder.Host.UseSerilog((hostContext, loggerConfiguration) => loggerConfiguration.ConfigureSerilog(
+                        hostContext.HostingEnvironment, hostContext.Configuration, options.ConfigureSerilogConfiguration));
+                }
+
+                options.ConfigureHostBuilder?.Invoke(builder.Host, context);
+                options.ConfigureWebHostBuilder?.Invoke(builder.WebHost, context);
+                options.ConfigureLoggingBuilder?.Invoke(builder.Logging, context);
+                options.ConfigureWebApplicationBuilder?.Invoke(builder, context);
+                await options.ConfigureWebApplicationBuilderAsync(builder, context);
+
+                builder.Host.ConfigureServices((hostContext, services) =>
+                {
+                    services.AddSingleton(context.TypeFinder);
+                    options.ConfigureServices?.Invoke(services, context, hostContext);
+                    SolroVanContexts.Context.ConfigureServices(services, context, options.AutoDiscoverServiceRegisterTypeFilter);
+                    foreach (var startupTaskType in context.TypeFinder.FindClassesOfType<IStartupTask>())
+                    {
+                        services.AddScoped(typeof(IStartupTask), startupTaskType);
+                    }
+                });
+
+                var app = builder.Build();
+                SolroVanContexts.Context.RootServiceProvider = app.Services;
+                if (options.ConfigureStartupInitServiceFunc != null)
+                {
+                    await options.ConfigureStartupInitServiceFunc(app.Services);
+                }
+
+                await options.ConfigureStartupInitServiceAsync(app.Services);
+                using (var scope = app.Services.CreateScope())
+                {
+                    foreach (var startupTask in scope.ServiceProvider.GetServices<IStartupTask>())
+                    {
+                        await startupTask.ExecuteAsync();
+                    }
+                }
+
+                SolroVanContexts.Context.ConfigureRequestPipeline(app, context, options.PipelineRegisterTypeFilter, options.EndpointRegisterTypeFilter);
+                await app.RunAsync(token);
+                return 0;
+            }, options.BoostrapLogPath, options.BootstrapLoggerConfiguration, options.BootstrapLoggingLevelControl, cancellationToken);
+        }
 
     }
 

@@ -48,7 +48,7 @@ namespace MileZo.WebApp.Logging
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT || (Boolean.TryParse(Environment.GetEnvironmentVariable("LOG_FILE"), out bool LOG_FILE) && LOG_FILE))
                 {
                     cfg
-                        .WriteTo.File(Path.Combine(AppBootstraper.AppDataPath, "applog", "log.txt"), LogEventLevel.Verbose, LOG_OUTPUT_TEMPLATE,
+                        .WriteTo.File(Path.Combine(AppData.Path, "applog", "log.txt"), LogEventLevel.Verbose, LOG_OUTPUT_TEMPLATE,
                         fileSizeLimitBytes: 1024 * 1024 * 1024,
                         flushToDiskInterval: TimeSpan.FromSeconds(5), rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 10);
                 }

@@ -160,7 +160,7 @@ namespace MileZo.WorkContexts.Extensions
         }
 
         /// <summary>
-        /// 指定类型是否未注册
+        /// 指定类型是否已注册
         /// </summary>
         /// <param name="serviceProvider"></param>
         /// <param name="type"></param>
@@ -182,7 +182,7 @@ namespace MileZo.WorkContexts.Extensions
             {
                 // Without a key this only works through resolution, so it constructs the service
                 // and any exception from construction propagates.
-                return serviceProvider.GetService(type) == null;
+                return serviceProvider.GetService(type) != null;
             }
             else
             {
@@ -198,7 +198,7 @@ namespace MileZo.WorkContexts.Extensions
                     }
                     else
                     {
-                        Service = new KeyedService(registKey, type);
+                        Service = new Autofac.Core.KeyedService(registKey, type);
                     }
                     return autofacServiceProvider.LifetimeScope.ComponentRegistry.IsRegistered(Service);
                 }
@@ -212,7 +212,7 @@ namespace MileZo.WorkContexts.Extensions
                     }
                     else
                     {
-                        return serviceProvider.GetService(type) == null;
+                        return serviceProvider.GetService(type) != null;
                     }
                 }
             }

@@ -68,6 +68,24 @@ namespace MileZo.WorkContexts.Extensions
             return workContext;
         }
 
+        /// <summary>
+        /// Tears down the current work context as WorkContextScope.Dispose does, and clears its
+        /// holder.
+        /// </summary>
+        public static void DisposeCurrentWorkContext(this IServiceProvider serviceProvider)
+        {
+            var workContextAccessor = serviceProvider.GetRequiredService<IWorkContextAccessor>();
+            var workContext = workContextAccessor.GetCurrentWorkContext();
+            if (workContext != null)
+            {
+                WorkContextTraceTable.Instance.WorkContextDisposing(workContext);
+                workContext.DisposeContext();
+                WorkContextTraceTable.Instance.DisposingDisposed(workContext);
+            }
+
+            workContextAccessor.DisposeCurrentWorkContext();
+        }
+
         #region Private Methods
 
         private static IWorkContextScope CreateScopeWithWorkContextInternal(this IWorkContextCore parentWorkContext , IServiceProvider rootServiceProvider ,

@@ -11,6 +11,17 @@ namespace MileZo.WorkContexts.Extensions
     /// </summary>
     public static class WorkContextScopeResolveExtensions
     {
+        /// <summary>
+        /// The service from the context's provider; null when it is not registered.
+        /// </summary>
+        public static T Resolve<T>(this IWorkContextCore workContext)
+            where T : class
+        {
+            if (workContext == null) throw new ArgumentNullException(nameof(workContext));
+
+            return workContext.ServiceProvider?.GetService<T>();
+        }
+
         public static T Resolve<T>(this IWorkContextScope scope)
             where T : class
         {

@@ -1,5 +1,3 @@
-using MileZo.StatusCodes;
-
 namespace MileZo.AspNet.WebApis.Exceptions;
 
 /// <summary>

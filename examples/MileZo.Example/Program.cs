@@ -1,0 +1,4 @@
+using MileZo.WebApp;
+using MileZo.WebApp.Hosting;
+
+return await AppBootstrapper.RunAsync<DefaultMvcApplicationOptions>(args);

@@ -1,0 +1,9 @@
+namespace MileZo.AspNet.Mvcs.Notifications
+{
+    public enum NotifyType
+    {
+        Success,
+        Warning,
+        Error
+    }
+}
