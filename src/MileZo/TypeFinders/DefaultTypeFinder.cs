@@ -53,7 +53,7 @@ namespace MileZo.TypeFinders
         {
             return GetAssemblies()
                 .SelectMany(GetLoadableTypes)
-                .Where(x => x.IsClass && typeof(T).IsAssignableFrom(x) && !(onlyConcreteClasses && x.IsAbstract))
+                .Where(x => x.IsClass && x != typeof(T) && typeof(T).IsAssignableFrom(x) && !(onlyConcreteClasses && x.IsAbstract))
                 .ToList();
         }
 

@@ -14,7 +14,7 @@ namespace MileZo.TypeFinders
         IList<Assembly> GetAssemblies(bool loadBinFolderAssemblies = true);
 
         /// <summary>
-        /// Classes assignable to T, only the non-abstract ones unless told otherwise.
+        /// Classes assignable to T, T itself left out; only the non-abstract ones unless told otherwise.
         /// </summary>
         IEnumerable<Type> FindClassesOfType<T>(bool onlyConcreteClasses = true);
     }

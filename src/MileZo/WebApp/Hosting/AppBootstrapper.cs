@@ -254,6 +254,7 @@ namespace MileZo.WebApp.Hosting
 
                 SolroVanContexts.Context.ConfigureRequestPipeline(app, context, options.PipelineRegisterTypeFilter, options.EndpointRegisterTypeFilter);
                 await app.RunAsync(token);
+                SolroVanContexts.Context.RootServiceProvider = null;
                 return 0;
             }, options.BoostrapLogPath, options.BootstrapLoggerConfiguration, options.BootstrapLoggingLevelControl, cancellationToken);
         }
