@@ -46,6 +46,7 @@ namespace MileZo.AspNet.ClientAppServices
 				// For all other paths, automatically serve index.html or any other configured default page.
 				// This means the user does not have to explicitly configure a default route mapping for the
 				// SPA's default page.
+				context.Items[options] = true;
 				context.Request.Path = options.DefaultPage;
 				// The path now points at the default page, so a deep link like "/admin/orders/5"
 				// is served the default page by the next step.
@@ -60,9 +61,9 @@ namespace MileZo.AspNet.ClientAppServices
 			// If no other middleware has handled it by this time, it's not found
 			appBuilder.Use((context, next) =>
 			{
-				// Same PublicPath and endpoint checks as the first step, so only this app's
-				// unserved requests reach the throw.
-				if (!context.Request.Path.StartsWithSegments(PathString.FromUriComponent(options.PublicPath)))
+				// Only requests this app rewrote in the first step, and that its default page did
+				// not serve, reach the throw.
+				if (!context.Items.ContainsKey(options))
 				{
 					return next();
 				}
