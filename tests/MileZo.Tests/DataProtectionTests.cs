@@ -1,9 +1,7 @@
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.DataProtection;
 using MileZo.WebApp;
-using Serilog.Core;
 using Serilog.Events;
 using StackExchange.Redis;
 
@@ -11,13 +9,6 @@ namespace MileZo.Tests;
 
 public class DataProtectionTests
 {
-    private class CapturingSink : ILogEventSink
-    {
-        public readonly ConcurrentQueue<LogEvent> Events = new();
-
-        public void Emit(LogEvent logEvent) => Events.Enqueue(logEvent);
-    }
-
     private static void Configure(DefaultMvcApplicationOptions options, string pfxPath)
     {
         CacheTests.AddSettings(options, new() { ["RedisSettings:Host"] = CacheTests.RedisAddress, ["RedisSettings:Database"] = "1" });
@@ -55,7 +46,7 @@ public class DataProtectionTests
             Assert.Equal("secret text", second.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("p").Unprotect(protectedText));
         }
 
-        var sink = new CapturingSink();
+        var sink = new StartupTests.CapturingSink();
         var exitCode = await TestApp.RunAsync<DefaultMvcApplicationOptions>(options =>
         {
             options.BootstrapLoggerConfiguration = configuration => configuration.WriteTo.Sink(sink);

@@ -132,7 +132,7 @@ public class StartupTests
         Assert.Contains("mvc-builder", Trace);
     }
 
-    private class CapturingSink : ILogEventSink
+    internal class CapturingSink : ILogEventSink
     {
         public readonly ConcurrentQueue<LogEvent> Events = new();
 
@@ -151,5 +151,9 @@ public class StartupTests
 
         Assert.Equal(1, exitCode);
         Assert.Contains(sink.Events, x => x.Level == LogEventLevel.Fatal && x.RenderMessage().Contains("broken start"));
+
+        var bootlogPath = Path.Combine(Path.GetTempPath(), "milezo-tests-bootlog");
+        Assert.Equal(1, await AppBootstraper.SafeStartAsync((_, _) => throw new InvalidOperationException("broken"), bootlogPath));
+        Assert.Equal(7, await AppBootstraper.SafeStartAsync((_, _) => Task.FromResult(7), bootlogPath));
     }
 }
