@@ -19,7 +19,7 @@ namespace MileZo
 
         public bool IsRootServiceProviderInitCompleted => RootServiceProvider != null;
 
-        public IMapper Mapper => GetRequiredScopedServiceProvider().GetRequiredService<IMapper>();
+        public IMapper Mapper => (ScopedServiceProvider ?? RootServiceProvider).GetRequiredService<IMapper>();
 
         public ILogger BootstrapLogger => AppBootstrapper.Logger;
 
