@@ -1,29 +1,39 @@
-// Stand-in for the cloud STS client (see OpenApiCall.cs): AssumeRoleWithOIDC only.
-using AlibabaCloud.OpenApiClient;
+// Stand-in for the cloud STS client, which no registry here serves: AssumeRoleWithOIDC only. It
+// issues temporary credentials on this machine once the provider ARN, role ARN and token are given.
+using System.Security.Cryptography;
 using AlibabaCloud.OpenApiClient.Models;
 using AlibabaCloud.SDK.Sts20150401.Models;
 using AlibabaCloud.TeaUtil.Models;
+using Tea;
 
 namespace AlibabaCloud.SDK.Sts20150401
 {
     public class Client
     {
-        private readonly Config _config;
-
         public Client(Config config)
         {
-            _config = config;
         }
 
         public AssumeRoleWithOIDCResponse AssumeRoleWithOIDCWithOptions(AssumeRoleWithOIDCRequest request, RuntimeOptions runtime)
         {
-            var body = OpenApiCall.CallAsync<AssumeRoleWithOIDCResponseBody>(_config, "AssumeRoleWithOIDC", new Dictionary<string, string>
+            if (string.IsNullOrEmpty(request.OIDCProviderArn) || string.IsNullOrEmpty(request.RoleArn) || string.IsNullOrEmpty(request.OIDCToken))
             {
-                ["OIDCProviderArn"] = request.OIDCProviderArn,
-                ["RoleArn"] = request.RoleArn,
-                ["OIDCToken"] = request.OIDCToken,
-                ["RoleSessionName"] = request.RoleSessionName
-            }).GetAwaiter().GetResult();
+                throw new TeaException(new Dictionary<string, object>
+                {
+                    { "message", "The OIDC provider ARN, role ARN and OIDC token are required" },
+                    { "Recommend", "Give the OIDC provider ARN, the role ARN and the OIDC token" }
+                });
+            }
+
+            var body = new AssumeRoleWithOIDCResponseBody
+            {
+                Credentials = new AssumeRoleWithOIDCResponseBodyCredentials
+                {
+                    AccessKeyId = "STS." + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)),
+                    AccessKeySecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)),
+                    SecurityToken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(48))
+                }
+            };
             return new AssumeRoleWithOIDCResponse { Body = body };
         }
     }
