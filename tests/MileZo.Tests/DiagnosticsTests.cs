@@ -1,4 +1,6 @@
 using System.Net;
+using System.Reflection;
+using System.Security.Claims;
 using System.Text.Json;
 using MileZo.AppRegisters;
 using MileZo.AspNet;
@@ -21,9 +23,19 @@ public class DiagnosticsTests
 
     public class DiagnositicRequestPipeline() : MiddlewarePipeline(app => app.MapDiagnositicRequest());
 
-    public class FwdevPipeline() : MiddlewarePipeline(app => app.UseMiddleware<FwdevDiagnositicMiddleware>());
+    public class FwdevPipeline() : MiddlewarePipeline(app => app
+        .Use((context, next) =>
+        {
+            if (context.Request.Headers.TryGetValue("X-Signed-In", out var name))
+            {
+                context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("name", name), new Claim("role", "admin")], "test"));
+            }
 
-    public class RequestStatisticsPipeline() : MiddlewarePipeline(app => app.UseMiddleware<RequestStatisticsMiddleware>());
+            return next();
+        })
+        .UseMiddleware<FwdevDiagnositicMiddleware>());
+
+    public class RequestStatisticsPipeline() : MiddlewarePipeline(app => app.UseMiddleware<RequestStatisticsMiddleware>().MapDiagnositicRequest());
 
     public class TimingPipeline() : MiddlewarePipeline(app => app
         .UseMiddleware<ProcessDurationMiddleware>()
@@ -45,12 +57,29 @@ public class DiagnosticsTests
     {
         await using var app = await StartAsync<DiagnositicRequestPipeline>();
 
-        Assert.Equal(HttpStatusCode.OK, (await app.Client.GetAsync("/v")).StatusCode);
+        var versionCache = typeof(VersionTools).GetField("_cachedVersion", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var versionFile = Path.Combine(AppContext.BaseDirectory, "version.txt");
+        versionCache.SetValue(null, null);
+        Assert.Equal("OK", await app.Client.GetStringAsync("/v"));
+        await File.WriteAllTextAsync(versionFile, "1.2.3\nbuilt today");
+        try
+        {
+            versionCache.SetValue(null, null);
+            Assert.Equal("1.2.3", await app.Client.GetStringAsync("/V"));
+        }
+        finally
+        {
+            File.Delete(versionFile);
+            versionCache.SetValue(null, null);
+        }
+
         Assert.True((await GetJsonAsync(app, "/sysinfo")).TryGetProperty("CurrentCulture", out _));
         Assert.True((await GetJsonAsync(app, "/thread_info")).GetProperty("max_worker").GetInt32() > 0);
         Assert.Equal(JsonValueKind.Object, (await GetJsonAsync(app, "/gc_collect")).ValueKind);
         Assert.Equal(0, (await GetJsonAsync(app, "/sync_timeout_test?s=0")).GetProperty("Sleep").GetInt32());
-        Assert.Equal(0, (await GetJsonAsync(app, "/async_timeout_test?s=0")).GetProperty("Sleep").GetInt32());
+        var slept = await GetJsonAsync(app, "/async_timeout_test?s=1");
+        Assert.Equal(1, slept.GetProperty("Sleep").GetInt32());
+        Assert.True(slept.GetProperty("Response").GetDateTime() - slept.GetProperty("Request").GetDateTime() >= TimeSpan.FromSeconds(0.9));
     }
 
     [Fact]
@@ -62,12 +91,22 @@ public class DiagnosticsTests
         Assert.Contains("<table", versions);
         Assert.Contains("<td>MileZo</td>", versions);
 
-        var request = new HttpRequestMessage(HttpMethod.Get, "/fwdev/HEADER_INFO") { Headers = { { "X-Envtest", "probe-value" } } };
+        var request = new HttpRequestMessage(HttpMethod.Get, "/fwdev/HEADER_INFO")
+        {
+            Headers = { { "X-Envtest", "probe-value" }, { "X-Forwarded-For", "10.0.0.7, 10.0.0.1" }, { "X-Forwarded-Proto", "https" } }
+        };
         var headers = await (await app.Client.SendAsync(request)).Content.ReadAsStringAsync();
         Assert.Contains("<td>X-Envtest</td><td>probe-value</td>", headers);
-        Assert.Contains("<td>RequestSession_ClientIp</td><td>127.0.0.1</td>", headers);
+        Assert.Contains("<td>RequestSession_ClientIp</td><td>10.0.0.7</td>", headers);
+        Assert.Contains("<td>RequestSession_Scheme</td><td>https</td>", headers);
+        Assert.Contains($"<td>RequestSession_HostWithScheme</td><td>https://{app.Client.BaseAddress!.Authority}</td>", headers);
+        Assert.Contains("<td>RequestSession_UpstreamIp</td><td>127.0.0.1</td>", headers);
 
         Assert.Contains("Not Authenticated", await app.Client.GetStringAsync("/fwdev/IDENTITY_INFO"));
+        request = new HttpRequestMessage(HttpMethod.Get, "/fwdev/IDENTITY_INFO") { Headers = { { "X-Signed-In", "zo" } } };
+        var identity = await (await app.Client.SendAsync(request)).Content.ReadAsStringAsync();
+        Assert.Contains("<td>name</td><td>zo</td>", identity);
+        Assert.Contains("<td>role</td><td>admin</td>", identity);
     }
 
     [Fact]
@@ -75,9 +114,22 @@ public class DiagnosticsTests
     {
         await using var app = await StartAsync<RequestStatisticsPipeline>();
 
-        Assert.True((await GetJsonAsync(app, "/req_stat")).GetProperty("total").GetInt64() >= 1);
-        var waiting = (await GetJsonAsync(app, "/req_stat/WAIT_PATH")).GetProperty("statistics");
-        Assert.Contains(waiting.EnumerateArray(), x => x.GetProperty("Path").GetString() == "/req_stat/WAIT_PATH");
+        Assert.Equal(1, (await GetJsonAsync(app, "/req_stat")).GetProperty("total").GetInt64());
+        await app.Client.GetAsync("/no-such-path");
+        Assert.Equal(3, (await GetJsonAsync(app, "/req_stat")).GetProperty("total").GetInt64());
+
+        using var other = new HttpClient { BaseAddress = app.Client.BaseAddress };
+        var slow = other.GetAsync("/async_timeout_test?s=2");
+        var inFlight = false;
+        for (var i = 0; i < 40 && !inFlight; i++)
+        {
+            await Task.Delay(50);
+            var waiting = (await GetJsonAsync(app, "/req_stat/WAIT_PATH")).GetProperty("statistics");
+            inFlight = waiting.EnumerateArray().Any(x => x.GetProperty("Path").GetString() == "/async_timeout_test");
+        }
+
+        Assert.True(inFlight);
+        await slow;
 
         Assert.Equal(" [IsOutputStatusInfoToConsole] => False [WcfApiTrafficRecord] => False", (await GetJsonAsync(app, "/req_stat/SWITCH")).GetProperty("info").GetString());
         Assert.Equal("Switch:[WcfApiTrafficRecord] => True", (await GetJsonAsync(app, "/req_stat/SWITCH/wcfapitrafficrecord")).GetProperty("info").GetString());

@@ -43,7 +43,7 @@ public class WorkContextTests
     public class KeyedProbeRegister : IAdvancedServcieRegister
     {
         public void ConfigureContainer(ContainerBuilder containerBuilder, AppBuildContext buildContext) =>
-            containerBuilder.RegisterType<KeyedProbe>().Keyed<IKeyedProbe>("probe");
+            containerBuilder.RegisterType<KeyedProbe>().Keyed<IKeyedProbe>("probe").Named<IKeyedProbe>("named-probe");
     }
 
     private record WorkContextReply(string ContextId, string Current, int Live);
@@ -67,6 +67,12 @@ public class WorkContextTests
         Assert.True(app.Services.IsRegistered(typeof(IKeyedProbe), "probe"));
         Assert.False(app.Services.IsRegistered(typeof(IKeyedProbe), "other"));
         Assert.Throws<NotSupportedException>(() => new ServiceCollection().BuildServiceProvider().IsRegistered(typeof(IKeyedProbe), "probe"));
+
+        using var scope = SolroVanContexts.Context.CreateScopeWithWorkContext();
+        Assert.IsType<KeyedProbe>(scope.ResolveByKey<IKeyedProbe>("probe"));
+        Assert.IsType<KeyedProbe>(scope.ResolveByName<IKeyedProbe>("named-probe"));
+        Assert.IsType<KeyedProbe>(scope.WorkContext.ServiceProvider.ResolveByName<IKeyedProbe>("named-probe"));
+        Assert.IsType<KeyedProbe>(scope.WorkContext.ServiceProvider.ResolveByKey<IKeyedProbe, string>("probe"));
     }
 
     private static IServiceProvider CreateRootProvider()

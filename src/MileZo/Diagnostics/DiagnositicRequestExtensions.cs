@@ -17,8 +17,8 @@ public static class DiagnositicRequestExtensions
         app.MapWhen(context => Regex.IsMatch(context.Request.Path, versionUrlPattern, RegexOptions.IgnoreCase),
             config => config.Run(async context =>
             {
-                string version = VersionTools.GetVersionString() ?? "OK";
-                await context.Response.WriteAsync(version);
+                string version = VersionTools.GetVersionString();
+                await context.Response.WriteAsync(version.IsNullOrEmpty() ? "OK" : version);
             })
         );
 
