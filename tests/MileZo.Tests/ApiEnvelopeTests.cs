@@ -42,6 +42,9 @@ public class EnvTestApiController : ControllerBase
     [HttpGet("not-found")]
     public EnvTestItem NotFoundError() => throw ApiContractErrors.NotFound("missing", "no such item");
 
+    [HttpGet("bare-not-found")]
+    public IActionResult BareNotFound() => NotFound();
+
     [HttpGet("api-error")]
     public EnvTestItem ApiError() => throw new ApiException(ApiStatusCode.GeneralError, "hint", "debug");
 
@@ -147,6 +150,7 @@ public class ApiEnvelopeTests
 
         await AssertErrorAsync(await app.Client.GetAsync("/api/envtest/not-found"), 404, "missing", "no such item");
         await AssertErrorAsync(await app.Client.GetAsync("/api/envtest/api-error"), 500, "hint", "debug");
+        Assert.Equal(404, (await EnvelopeAsync(await app.Client.GetAsync("/api/envtest/bare-not-found"))).GetProperty("code").GetInt32());
         await AssertErrorAsync(await app.Client.PostAsJsonAsync("/api/envtest/model", new { }), 400, "The Name field is required.", "Name");
         await AssertErrorAsync(await app.Client.GetAsync("/api/envtest/unexpected"), 500, "boom", "boom");
 

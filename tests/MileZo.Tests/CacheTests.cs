@@ -52,6 +52,8 @@ public class CacheTests
         Assert.Equal("created", (await cache.GetOrCreateObjectAsync(key + ":lazy", Create)).Name);
         Assert.Equal("created", (await cache.GetOrCreateObjectAsync(key + ":lazy", Create)).Name);
         Assert.Equal(1, runs);
+        Assert.Equal(5, await cache.GetOrCreateObjectAsync(key + ":count", _ => Task.FromResult(5)));
+        Assert.Equal(5, await cache.GetOrCreateObjectAsync(key + ":count", _ => Task.FromResult(6)));
 
         cache.SetObject(key + ":item", new Item { Name = "set", Count = 1 });
         cache.SetObject<Item>(key + ":item", item => item.Count++);

@@ -20,7 +20,7 @@ public class ClientAppTests
     /// Starts an application with one client app per name, each with a script and, if asked, an
     /// index.html in its own dist folder under a new temp root.
     /// </summary>
-    private static Task<TestApp> StartWithClientAppsAsync(bool withIndex, params string[] names)
+    private static Task<TestApp> StartWithClientAppsAsync(bool withIndex, string pathBase, params string[] names)
     {
         var root = Directory.CreateTempSubdirectory("milezo-spa-").FullName;
         foreach (var name in names)
@@ -36,6 +36,7 @@ public class ClientAppTests
         return TestApp.StartAsync<AppBuildOptions>(options => options.ConfigureServices += (services, _, _) => services.AddClientApp(o =>
         {
             o.RootPath = root;
+            o.PathBase = pathBase;
             foreach (var name in names)
             {
                 o.ClientApps.Add(ClientAppConfig.Create("/" + name, name + "/dist"));
@@ -46,7 +47,7 @@ public class ClientAppTests
     [Fact]
     public async Task Client_apps_serve_their_own_files_and_default_page_and_redirect_the_bare_path()
     {
-        await using var app = await StartWithClientAppsAsync(true, "admin", "shop");
+        await using var app = await StartWithClientAppsAsync(true, "/base", "admin", "shop");
 
         var script = await app.Client.GetAsync("/admin/app.js");
         Assert.Equal("admin script", await script.Content.ReadAsStringAsync());
@@ -61,7 +62,8 @@ public class ClientAppTests
         using var noRedirect = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = app.Client.BaseAddress };
         var redirect = await noRedirect.GetAsync("/admin?x=1");
         Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
-        Assert.Equal("/admin/?x=1", redirect.Headers.Location?.OriginalString);
+        Assert.Equal("/base/admin/?x=1", redirect.Headers.Location?.OriginalString);
+        Assert.Equal("/base/admin/", (await noRedirect.GetAsync("/base/admin")).Headers.Location?.OriginalString);
     }
 
     [Fact]
@@ -74,7 +76,7 @@ public class ClientAppTests
             o.PathBase = "base";
         }));
 
-        await using var app = await StartWithClientAppsAsync(false, "admin");
+        await using var app = await StartWithClientAppsAsync(false, null, "admin");
         Assert.Equal(HttpStatusCode.InternalServerError, (await app.Client.GetAsync("/admin/orders/5")).StatusCode);
     }
 }

@@ -55,6 +55,17 @@ public class DataProtectionTests
 
         Assert.Equal(1, exitCode);
         Assert.Contains(sink.Events, x => x.Level == LogEventLevel.Fatal && x.RenderMessage().Contains(nameof(FileNotFoundException)));
+
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        exitCode = await TestApp.RunAsync<DefaultMvcApplicationOptions>(options =>
+        {
+            options.BootstrapLoggerConfiguration = configuration => configuration.WriteTo.Sink(sink);
+            CacheTests.AddSettings(options, new() { ["RedisSettings:Host"] = "127.0.0.1:1" });
+            options.ConfigureServices += (services, appContext, _) => services.AddDataProtectionWithX509Certificate(appContext, pfxPath, "secret");
+        }, stop.Token);
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains(sink.Events, x => x.Level == LogEventLevel.Fatal && x.RenderMessage().Contains(nameof(RedisConnectionException)));
         directory.Delete(true);
     }
 }

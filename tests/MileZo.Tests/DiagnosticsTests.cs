@@ -23,19 +23,19 @@ public class DiagnosticsTests
 
     public class DiagnositicRequestPipeline() : MiddlewarePipeline(app => app.MapDiagnositicRequest());
 
-    public class FwdevPipeline() : MiddlewarePipeline(app => app
-        .Use((context, next) =>
+    private static Task SignInFromHeader(HttpContext context, Func<Task> next)
+    {
+        if (context.Request.Headers.TryGetValue("X-Signed-In", out var name))
         {
-            if (context.Request.Headers.TryGetValue("X-Signed-In", out var name))
-            {
-                context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("name", name), new Claim("role", "admin")], "test"));
-            }
+            context.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("name", name), new Claim("role", "admin")], "test"));
+        }
 
-            return next();
-        })
-        .UseMiddleware<FwdevDiagnositicMiddleware>());
+        return next();
+    }
 
-    public class RequestStatisticsPipeline() : MiddlewarePipeline(app => app.UseMiddleware<RequestStatisticsMiddleware>().MapDiagnositicRequest());
+    public class FwdevPipeline() : MiddlewarePipeline(app => app.Use(SignInFromHeader).UseMiddleware<FwdevDiagnositicMiddleware>());
+
+    public class RequestStatisticsPipeline() : MiddlewarePipeline(app => app.Use(SignInFromHeader).UseMiddleware<RequestStatisticsMiddleware>().MapDiagnositicRequest());
 
     public class TimingPipeline() : MiddlewarePipeline(app => app
         .UseMiddleware<ProcessDurationMiddleware>()
@@ -117,6 +117,9 @@ public class DiagnosticsTests
         Assert.Equal(1, (await GetJsonAsync(app, "/req_stat")).GetProperty("total").GetInt64());
         await app.Client.GetAsync("/no-such-path");
         Assert.Equal(3, (await GetJsonAsync(app, "/req_stat")).GetProperty("total").GetInt64());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.Client.GetAsync("/req_stat/SWITCH/wcfapitrafficrecord")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.Client.GetAsync("/req_stat/WAIT_PATH")).StatusCode);
+        app.Client.DefaultRequestHeaders.Add("X-Signed-In", "ops");
 
         using var other = new HttpClient { BaseAddress = app.Client.BaseAddress };
         var slow = other.GetAsync("/async_timeout_test?s=2");

@@ -114,12 +114,19 @@ public class StartupTests
         Trace.Clear();
         var runLog = new StartupRunLog();
         await using var app = await TestApp.StartAsync<DefaultMvcApplicationOptions>(
-            options => options.ConfigureServices += (services, _, _) => services.AddSingleton<IStartupRunLog>(runLog),
+            options =>
+            {
+                options.ConfigureServices += (services, _, _) => services.AddSingleton<IStartupRunLog>(runLog);
+                options.UnregisteredTypeResolveNamespacePattern = "^MileZo.Tests";
+                options.ConfigureWebApplicationBuilder = (_, context) => context.FeatureSwitch.IsEnableNotRegisteredTypeResolve = true;
+            },
             typeof(SecondServiceRegister), typeof(FirstServiceRegister), typeof(ContainerRegister),
             typeof(StagePipelineRegister), typeof(ProbeEndpointConfig));
 
         Assert.Equal(["service-1", "service-2", "container"], Trace.Where(x => !x.StartsWith("mvc")).ToArray());
         Assert.Equal(1, runLog.Count);
+        Assert.NotNull(app.Services.GetService<StartupRunLog>());
+        Assert.Null(app.Services.GetService<GlobalNamespaceProbe>());
 
         var probe = await app.Client.GetAsync("/probe");
         Assert.Equal("from-autofac", await probe.Content.ReadAsStringAsync());

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Net;
 using Autofac;
 using Microsoft.AspNetCore.Routing;
 using MileZo.AppRegisters;
@@ -29,8 +31,15 @@ public class WorkContextTests
                 current = SolroVanContexts.Context.CurrentWorkContext?.ContextId,
                 live = WorkContextTraceTable.Instance.CountWorkContexts(x => x.ContextId == workContext.ContextId)
             });
+            endpoints.MapGet("/wc-fail", (IWorkContextCore workContext) =>
+            {
+                FailedContextId = workContext.ContextId;
+                throw new InvalidOperationException("failed");
+            });
         }
     }
+
+    private static string FailedContextId;
 
     public interface IKeyedProbe
     {
@@ -61,6 +70,8 @@ public class WorkContextTests
         Assert.Equal(1, first.Live);
         Assert.NotEqual(first.ContextId, second!.ContextId);
         Assert.Equal(0, WorkContextTraceTable.Instance.CountWorkContexts(x => x.ContextId == first.ContextId));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await app.Client.GetAsync("/wc-fail")).StatusCode);
+        Assert.Equal(0, WorkContextTraceTable.Instance.CountWorkContexts(x => x.ContextId == FailedContextId));
 
         Assert.True(app.Services.IsRegistered(typeof(IWorkContextAccessor)));
         Assert.False(app.Services.IsRegistered(typeof(IKeyedProbe)));
@@ -73,6 +84,9 @@ public class WorkContextTests
         Assert.IsType<KeyedProbe>(scope.ResolveByName<IKeyedProbe>("named-probe"));
         Assert.IsType<KeyedProbe>(scope.WorkContext.ServiceProvider.ResolveByName<IKeyedProbe>("named-probe"));
         Assert.IsType<KeyedProbe>(scope.WorkContext.ServiceProvider.ResolveByKey<IKeyedProbe, string>("probe"));
+        Assert.Null(scope.ResolveByName<IKeyedProbe>("missing"));
+        Assert.Null(scope.WorkContext.ServiceProvider.ResolveByName(typeof(IKeyedProbe), "missing"));
+        Assert.Null(scope.WorkContext.ServiceProvider.ResolveByKey<IKeyedProbe>("missing"));
     }
 
     private static IServiceProvider CreateRootProvider()
@@ -125,11 +139,14 @@ public class WorkContextTests
         using (var scope = root.CreateScopeWithWorkContext(rootServiceProvider: root))
         {
             var parentHolder = accessor.HolderId;
+            scope.WorkContext.Items["key"] = "value";
             await Task.Run(() =>
             {
+                using var other = root.CreateScopeWithWorkContext(true, 0, rootServiceProvider: root);
                 using var child = scope.WorkContext.CreateScopeWithWorkContextForNewTask(rootServiceProvider: root);
                 Assert.NotEqual(parentHolder, accessor.HolderId);
                 Assert.Same(child.WorkContext, accessor.GetCurrentWorkContext());
+                Assert.Equal("value", child.WorkContext.Items["key"]);
             });
             Assert.Same(scope.WorkContext, accessor.GetCurrentWorkContext());
 
@@ -137,5 +154,19 @@ public class WorkContextTests
         }
 
         Assert.Null(accessor.GetCurrentWorkContext());
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-150");
+        try
+        {
+            using var scope = root.CreateScopeWithWorkContext(rootServiceProvider: root);
+            Assert.Equal("en-150", scope.WorkContext.CultureInfo.Name);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.Single(new HashSet<WorkContextTimeZoneInfo> { new("Zone/A", "A Standard"), new("Zone/A", "Other name") });
     }
 }

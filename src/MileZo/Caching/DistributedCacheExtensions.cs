@@ -27,8 +27,11 @@ namespace MileZo.Caching
             // entry.
             if (!isIgnoreCache)
             {
-                var result = await GetObjectAsync<TResult>(_memoryCache, key);
-                if (result != null)
+                // A missing key is told by the stored string, since default(TResult) of a value type
+                // is not null.
+                var json = await _memoryCache.GetStringAsync(key);
+                var result = json == null ? default : JsonConvert.DeserializeObject<TResult>(json);
+                if (json != null && result != null)
                 {
                     return result;
                 }

@@ -104,7 +104,7 @@ public static class DiagnositicRequestExtensions
     }
 
     static void MapGet(this IApplicationBuilder app, string pattern, RequestDelegate requestDelegate)
-        => app.MapWhen(context => Regex.IsMatch(context.Request.Path, pattern, RegexOptions.IgnoreCase),
+        => app.MapWhen(context => Regex.IsMatch(context.Request.Path, $"^{pattern}$", RegexOptions.IgnoreCase),
             config => config.Run(async context => await requestDelegate(context))
         );
 

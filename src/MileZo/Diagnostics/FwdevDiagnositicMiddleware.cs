@@ -155,7 +155,7 @@ namespace MileZo.Diagnostics
             headerInfos.Add(new { Key = "Request.Scheme", Value = httpContext.Request.Scheme });
             headerInfos.Add(new { Key = "Request.Host", Value = httpContext.Request.Host.ToString() });
 
-            headerInfos.Add(new { Key = "Request.Cookies", Value = httpContext.Request.Cookies.ToString() });
+            headerInfos.Add(new { Key = "Request.Cookies", Value = string.Join(",", httpContext.Request.Cookies.Select(x => $"{x.Key}={x.Value}")) });
             headerInfos.Add(new { Key = "Request.ContentType", Value = httpContext.Request.ContentType });
             headerInfos.Add(new { Key = "Request.Method", Value = httpContext.Request.Method });
             headerInfos.Add(new { Key = "Request.QueryString", Value = httpContext.Request.QueryString.ToString() });

@@ -67,14 +67,14 @@ namespace MileZo.Diagnostics
                 await Task.Delay(TimeSpan.FromSeconds(5));
                 if (_requestQueue.Count > REQUEST_BUFFER_SIZE)
                 {
-                    for (var i = 0; i < (_requestQueue.Count - REQUEST_BUFFER_SIZE); i++)
+                    for (var i = _requestQueue.Count - REQUEST_BUFFER_SIZE; i > 0; i--)
                     {
                         _requestQueue.TryDequeue(out var val);
                     }
                 }
                 if (_store.Count > STORE_BUFFER_SIZE)
                 {
-                    for (var i = 0; i < (_store.Count - STORE_BUFFER_SIZE); i++)
+                    for (var i = _store.Count - STORE_BUFFER_SIZE; i > 0; i--)
                     {
                         _store.TryDequeue(out var val);
                     }
@@ -183,16 +183,26 @@ namespace MileZo.Diagnostics
                         context.Request.EnableBuffering();
                     }
 
-                    var requestData = JToken.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
-                    var controllerName = requestData["c"];
-                    var actionName = requestData["a"];
-                    requestPathValue = $"/WcfApi/{controllerName}/{actionName}";
+                    JToken requestData = null;
+                    try
+                    {
+                        requestData = JToken.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
+                    }
+                    catch (JsonReaderException)
+                    {
+                    }
+                    if (requestData is JObject)
+                    {
+                        var controllerName = requestData["c"];
+                        var actionName = requestData["a"];
+                        requestPathValue = $"/WcfApi/{controllerName}/{actionName}";
+                    }
 
                     SafeSeekToBegin(context.Request.Body);
 
                 }
 
-                _requestPathCache.TryAdd(context.Connection.Id, new RequestPathItem { Path = requestPathValue, Stopwatch = stopwatch });
+                _requestPathCache.TryAdd(context.TraceIdentifier, new RequestPathItem { Path = requestPathValue, Stopwatch = stopwatch });
 
                 if (context.Request.Path.HasValue)
                 {
@@ -223,7 +233,7 @@ namespace MileZo.Diagnostics
             }
             finally
             {
-                _requestPathCache.TryRemove(context.Connection.Id, out var removeItem);
+                _requestPathCache.TryRemove(context.TraceIdentifier, out var removeItem);
                 EnqueueRequest(stopwatch);
                 stopwatch.Stop();
                 Interlocked.Decrement(ref _runningRequestCounter);
@@ -256,6 +266,12 @@ namespace MileZo.Diagnostics
                     statistics = _store
                 };
                 await HandleJsonpContext(context, statusContent);
+                return;
+            }
+            // Switches and in-flight paths are for a signed-in user only.
+            if (context.User.Identity?.IsAuthenticated != true)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
             var method = parameters[0].ToUpper();

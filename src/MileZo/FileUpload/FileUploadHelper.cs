@@ -92,8 +92,7 @@ public static class FileUploadHelper
                     var key = HeaderUtilities.RemoveQuotes(contentDisposition.Name).Value.Trim();
                     var encoding = GetEncoding(section);
 
-                    // A section with a Content-Type but no charset gives null here and rejects the
-                    // request.
+                    // A Content-Type without a charset falls back to UTF-8, so this stays a guard.
                     if (encoding == null)
                     {
                         ModelState.AddModelError("File",
@@ -172,7 +171,8 @@ public static class FileUploadHelper
             return Encoding.UTF8;
         }
 
-        return mediaType.Encoding;
+        // A Content-Type without a charset also falls back to UTF-8.
+        return mediaType.Encoding ?? Encoding.UTF8;
     }
 }
 

@@ -57,6 +57,7 @@ namespace MileZo.WebApp
             }catch(Exception ex)
             {
                 buildContext.BootstrapLogger.LogError(ex, $"Redis Connect Error: {JsonConvert.SerializeObject(new { redisSetting?.Host, redisSetting?.Database },Formatting.Indented)}");
+                throw;
             }
             if (!File.Exists(pfxCertificatePath))
                 throw new FileNotFoundException("Protect Certificate file not found", pfxCertificatePath);

@@ -60,7 +60,9 @@ namespace MileZo.WorkContexts
         /// <summary>
         /// 提供语言文化, 默认与当前线程相同
         /// </summary>
-        public CultureInfo CultureInfo => CultureInfo.GetCultureInfo(WorkContextCultureInfo.Lcid);
+        public CultureInfo CultureInfo => WorkContextCultureInfo.Name == null
+            ? CultureInfo.GetCultureInfo(WorkContextCultureInfo.Lcid)
+            : CultureInfo.GetCultureInfo(WorkContextCultureInfo.Name);
 
         /// <summary>
         /// 提供当前Time Zone, 默认与当前线程相同
@@ -85,7 +87,8 @@ namespace MileZo.WorkContexts
             Items = new ConcurrentDictionary<object, object>();
 
             Identity = new WorkContextIdentityInfo();
-            // The CultureInfo and TimeZoneInfo getters resolve Lcid and TimeZoneId on every read.
+            // The CultureInfo and TimeZoneInfo getters resolve Name (or Lcid) and TimeZoneId on
+            // every read; Name, since cultures without a locale id share one placeholder Lcid.
             // The values set by SetCultureInfo and SetTimeZone must not be null, or those getters
             // throw.
             WorkContextCultureInfo = new WorkContextCultureInfo()

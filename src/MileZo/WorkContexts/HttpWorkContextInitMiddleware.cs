@@ -19,15 +19,20 @@ namespace MileZo.WorkContexts
 
         /// <summary>
         /// The work context is attached before the rest of the pipeline runs, so downstream code in
-        /// this request scope can read it. It is disposed after the pipeline returns.
+        /// this request scope can read it. It is disposed after the pipeline returns or throws.
         /// </summary>
         public async Task InvokeAsync(HttpContext context)
         {
             context.RequestServices.InitWorkContextOnCurrentScope();
 
-            await _next.Invoke(context);
-
-            context.RequestServices.DisposeCurrentWorkContext();
+            try
+            {
+                await _next.Invoke(context);
+            }
+            finally
+            {
+                context.RequestServices.DisposeCurrentWorkContext();
+            }
         }
     }
 }

@@ -60,7 +60,7 @@ namespace MileZo.WorkContexts
 
         public static WorkContextTraceTable Instance => _instance;
 
-        private static readonly Regex IgnoreNamespacePatterh = new Regex(@"^System|^Microsoft|^MileZo.WorkContextScopeCreateExtensions|^MileZo.WorkContextMonitorTable", RegexOptions.Compiled);
+        private static readonly Regex IgnoreNamespacePatterh = new Regex(@"^System|^Microsoft|^MileZo.WorkContexts.Extensions.WorkContextScopeCreateExtensions|^MileZo.WorkContexts.WorkContextTraceTable", RegexOptions.Compiled);
         private static readonly Regex IgnoreMethodNamePattern = new Regex(@"^lambda", RegexOptions.Compiled);
 
 

@@ -48,8 +48,9 @@ namespace MileZo.AspNet.ClientAppServices
 						// 3. 如果匹配，返回处理结果
 						appBuilder.Run(async context =>
 						{
-							// Keeps the query string, so "/admin?x=1" redirects to "/admin/?x=1".
-							context.Response.Redirect(clientAppPath+"/" + context.Request.QueryString.Value);
+							// Keeps the PathBase and the query string, so with PathBase "/base" "/admin?x=1"
+							// redirects to "/base/admin/?x=1".
+							context.Response.Redirect(_clientAppOptions.PathBase + clientAppPath+"/" + context.Request.QueryString.Value);
 							
 							await Task.CompletedTask;
 						});

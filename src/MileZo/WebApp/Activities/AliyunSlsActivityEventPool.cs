@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Polly;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
@@ -31,9 +32,9 @@ namespace MileZo.WebApp.Activities
         private readonly IHostApplicationLifetime _applicationLifetime;
         private readonly ILogger<AliyunSlsActivityEventPool> _logger ;
         /// <summary>
-        /// A plain Queue shared by Enqueue and the flush loop with no locking.
+        /// Shared by Enqueue on request threads and the flush loop, so it is a concurrent queue.
         /// </summary>
-        private Queue<Activity> _feePeriodActivities = new Queue<Activity>();
+        private ConcurrentQueue<Activity> _feePeriodActivities = new ConcurrentQueue<Activity>();
 
         private readonly Polly.Retry.AsyncRetryPolicy _flushRetryPolicy;
         public AliyunSlsActivityEventPool(
@@ -74,9 +75,8 @@ namespace MileZo.WebApp.Activities
 
                 try
                 {
-                    // Dequeue throws InvalidOperationException when the queue is empty; the catch
-                    // below swallows it and the loop continues.
-                    var periodActivity = _feePeriodActivities.Dequeue();
+                    // An empty queue leaves null, which the check below skips.
+                    _feePeriodActivities.TryDequeue(out var periodActivity);
 
                     if (periodActivity == null)
                     {

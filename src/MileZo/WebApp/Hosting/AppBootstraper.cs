@@ -109,6 +109,8 @@ public static class AppBootstraper
             }
             finally
             {
+                // The activity stops first, so its stop still reaches the boot log.
+                activity?.Dispose();
                 loggerFactory.Dispose();
             }
         }

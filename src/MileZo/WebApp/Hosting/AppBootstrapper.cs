@@ -162,7 +162,9 @@ namespace MileZo.WebApp.Hosting
             finally
             {
                 // Runs on both success and failure, after the critical failure line is written, so
-                // the last boot messages reach the file before the process exits.
+                // the last boot messages, the boot activity's stop among them, reach the file
+                // before the process exits.
+                bootstrapActivity?.Dispose();
                 loggerFactory.Dispose();
             }
         }

@@ -65,11 +65,11 @@ namespace MileZo.WebApp.Hosting
 
         internal static IRegistrationSource CreateNotAlreadyRegisteredSource(string unRegistedTypeResolvePattern)
         {
-            // With no pattern every concrete type qualifies; otherwise the type's namespace must
-            // match the pattern, ignoring case.
+            // With no pattern every concrete type qualifies; otherwise the type's namespace, empty
+            // for the global namespace, must match the pattern, ignoring case.
             return new AnyConcreteTypeNotAlreadyRegisteredSource(t => 
                 !string.IsNullOrEmpty(unRegistedTypeResolvePattern) 
-                ? Regex.IsMatch(t.Namespace, unRegistedTypeResolvePattern	, RegexOptions.IgnoreCase | RegexOptions.Compiled): true)
+                ? Regex.IsMatch(t.Namespace ?? string.Empty, unRegistedTypeResolvePattern	, RegexOptions.IgnoreCase | RegexOptions.Compiled): true)
                 {
                 RegistrationConfiguration = registrationBuilder =>
                 {

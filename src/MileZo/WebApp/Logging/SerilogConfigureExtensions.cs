@@ -39,7 +39,7 @@ namespace MileZo.WebApp.Logging
                 // are printed twice.
                 cfg
                     .WriteTo.Logger(lc =>
-                        lc.Filter.ByIncludingOnly(x => x.Properties.ContainsKey("LoggerName") && x.Properties["LoggerName"].ToString().StartsWith("Request"))
+                        lc.Filter.ByIncludingOnly(x => x.Properties.ContainsKey("LoggerName") && x.Properties["LoggerName"] is ScalarValue { Value: string loggerName } && loggerName.StartsWith("Request"))
                         .WriteTo.Console(LogEventLevel.Verbose, LOG_OUTPUT_TEMPLATE, theme: COLOR_THEME)
                      )
                     .WriteTo.Console(LogEventLevel.Verbose, LOG_OUTPUT_TEMPLATE, theme: COLOR_THEME);

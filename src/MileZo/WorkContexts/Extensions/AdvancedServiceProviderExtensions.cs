@@ -62,9 +62,8 @@ namespace MileZo.WorkContexts.Extensions
             {
                 throw new NotSupportedException("GetAdvancedServiceProvider获取失败,当前ServiceProvider不支持ResolveByName");
             }
-            // ResolveNamed throws when nothing is registered under the name, so the null described
-            // above only comes from the type check in the generic overload.
-            return autofacServiceProvider.LifetimeScope.ResolveNamed(serviceName, serviceType);
+            // Nothing registered under the name gives null.
+            return autofacServiceProvider.LifetimeScope.ResolveOptionalService(new Autofac.Core.KeyedService(serviceName, serviceType));
         }
 
         /// <summary>
@@ -155,8 +154,8 @@ namespace MileZo.WorkContexts.Extensions
             {
                 throw new NotSupportedException("GetAdvancedServiceProvider获取失败,当前ServiceProvider不支持ResolveByKey");
             }
-            // Throws when no component is registered under this key.
-            return autofacServiceProvider.LifetimeScope.ResolveKeyed(serviceKey, serviceType);
+            // Nothing registered under this key gives null.
+            return autofacServiceProvider.LifetimeScope.ResolveOptionalService(new Autofac.Core.KeyedService(serviceKey, serviceType));
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace MileZo.WorkContexts.Extensions
             bool isInNewChildTask = false, uint inheritFlag = uint.MaxValue ,
             PropertiesAssignMode assignMode = PropertiesAssignMode.Reference , IServiceProvider? rootServiceProvider = null, string? scopeName = null)
         {
-            return CreateScopeWithWorkContext(parentWorkContext.ServiceProvider , isInNewChildTask , inheritFlag , assignMode, rootServiceProvider ,scopeName);
+            return CreateScopeWithWorkContextInternal(parentWorkContext , rootServiceProvider ?? RootServiceProvider , isInNewChildTask , inheritFlag , assignMode ,scopeName);
         }
         
         /// <summary>
@@ -26,7 +26,7 @@ namespace MileZo.WorkContexts.Extensions
         public static IWorkContextScope? CreateScopeWithWorkContextForNewTask(this IWorkContextCore parentWorkContext , uint inheritFlag = uint.MaxValue , 
             PropertiesAssignMode assignMode = PropertiesAssignMode.Reference , IServiceProvider? rootServiceProvider = null, string? scopeName = null)
         {
-            return CreateScopeWithWorkContext(parentWorkContext.ServiceProvider , true , inheritFlag , assignMode , rootServiceProvider , scopeName);
+            return CreateScopeWithWorkContextInternal(parentWorkContext , rootServiceProvider ?? RootServiceProvider , true , inheritFlag , assignMode , scopeName);
         }
         
         public static IWorkContextScope? CreateScopeWithWorkContext(this IServiceProvider serviceProvider , bool isForceCreateNewWorkContextHolder = false,

@@ -46,7 +46,7 @@ namespace MileZo.WorkContexts.Extensions
             if (serviceName == null) throw new ArgumentNullException(nameof(serviceName));
 
             return scope.WorkContext.ServiceProvider?.GetAdvancedServiceProvider()?.LifetimeScope
-                ?.ResolveNamed<TServaice>(serviceName);
+                ?.ResolveOptionalNamed<TServaice>(serviceName);
         }
 
         public static TServaice? ResolveByKey<TServaice>(this IWorkContextScope scope, object key)
@@ -56,7 +56,7 @@ namespace MileZo.WorkContexts.Extensions
             if (key == null) throw new ArgumentNullException(nameof(key));
 
             return scope.WorkContext.ServiceProvider?.GetAdvancedServiceProvider()?.LifetimeScope
-                ?.ResolveKeyed<TServaice>(key);
+                ?.ResolveOptionalKeyed<TServaice>(key);
         }
 
         public static object? ResolveByName(this IWorkContextScope scope,
@@ -70,7 +70,7 @@ namespace MileZo.WorkContexts.Extensions
                 throw new ArgumentException("“serviceName”不能为 null 或空。", nameof(serviceName));
 
             return scope.WorkContext.ServiceProvider?.GetAdvancedServiceProvider()?.LifetimeScope
-                ?.ResolveNamed(serviceName, type);
+                ?.ResolveOptionalService(new Autofac.Core.KeyedService(serviceName, type));
         }
     }
 }

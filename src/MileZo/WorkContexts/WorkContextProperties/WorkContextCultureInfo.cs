@@ -45,8 +45,7 @@ namespace MileZo.WorkContexts.WorkContextProperties
 
         public override int GetHashCode()
         {
-            // Throws when Name is null.
-            return Name.GetHashCode() + Lcid.GetHashCode();
+            return (Name?.GetHashCode() ?? 0) + Lcid.GetHashCode();
         }
     }
 }

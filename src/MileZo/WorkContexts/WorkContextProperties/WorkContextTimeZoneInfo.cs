@@ -45,8 +45,8 @@ namespace MileZo.WorkContexts.WorkContextProperties
 
         public override int GetHashCode()
         {
-            // Hash also mixes in StandardName and throws when either string is null.
-            return TimeZoneId.GetHashCode() + StandardName.GetHashCode();
+            // Only TimeZoneId, the one property that Equals compares.
+            return TimeZoneId?.GetHashCode() ?? 0;
         }
     }
 }

@@ -65,7 +65,7 @@ namespace MileZo.AspNet.Mvcs.Notifications
                 return;
             }
 
-            _logger.LogError(exception.Message, exception);
+            _logger.LogError(exception, exception.Message);
         }
 
         public virtual void Notification(

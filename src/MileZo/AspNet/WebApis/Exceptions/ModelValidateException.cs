@@ -58,10 +58,10 @@ public class ModelValidateException : ApiException
     }
 
     /// <summary>
-    /// Uses the exception's full message when ErrorMessage is null; an item with both null would
-    /// throw here.
+    /// Uses the exception's full message when ErrorMessage is null or empty, as it is for an error
+    /// made from an exception.
     /// </summary>
     public override string Message =>
         "Model Validate Error, " +
-        string.Join(",", ValidateMessage.Select(x => $"{x.Key}: {x.Value.ErrorMessage ?? x.Value.Exception.FullMessage()}"));
+        string.Join(",", ValidateMessage.Select(x => $"{x.Key}: {(x.Value.ErrorMessage.IsNullOrEmpty() ? x.Value.Exception.FullMessage() : x.Value.ErrorMessage)}"));
 }

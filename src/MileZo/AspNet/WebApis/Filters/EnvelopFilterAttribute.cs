@@ -47,7 +47,8 @@ public class EnvelopFilterAttribute : ActionFilterAttribute
 		}
 		else if (actionExecutedContext.Result is StatusCodeResult statusCodeResult)
 		{
-			// Status-only and empty results carry no data, so the envelope holds only code 200.
+			// Status-only and empty results carry no data; the envelope holds code 200, or the
+			// error status of a result such as NotFound().
 			var envelopMessage = new ComponentModels.EnvelopMessage<object>(StatusCodes.Status200OK);
 			actionExecutedContext.Result = CreateEnvelopeResult(actionExecutedContext, envelopMessage, statusCodeResult.StatusCode);
 		}
@@ -60,6 +61,12 @@ public class EnvelopFilterAttribute : ActionFilterAttribute
 
 	private static ObjectResult CreateEnvelopeResult(ActionExecutedContext context, object envelopMessage, int? explicitStatusCode = null)
 	{
+		// An error status of the result is the envelope code, so it is not reported as success.
+		if (envelopMessage is ComponentModels.EnvelopMessage envelop && explicitStatusCode >= StatusCodes.Status400BadRequest)
+		{
+			envelop.Code = explicitStatusCode.Value;
+		}
+
 		return new ObjectResult(envelopMessage)
 		{
 			StatusCode = ResolveStatusCode(context, explicitStatusCode)
