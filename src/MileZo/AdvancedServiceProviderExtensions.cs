@@ -14,14 +14,14 @@ namespace MileZo
         /// <summary>
         /// 根据命名查找服务实例
         /// </summary>
-        /// <typeparam name="TServaice">要解析的服务类型</typeparam>
+        /// <typeparam name="TService">要解析的服务类型</typeparam>
         /// <param name="serviceProvider">IServiceProvider对象</param>
         /// <param name="serviceName">命名的服务名称 <see cref="Autofac.Core.IComponentRegistration.Services"/></param>
         /// <returns>返回解析到服务</returns>
         /// <exception cref="NotSupportedException"></exception>
-        public static TServaice ResolveByName<TServaice>(this IServiceProvider serviceProvider, string serviceName)
-            where TServaice : class => serviceProvider?.GetAdvancedServiceProvider() is AutofacServiceProvider autofacServiceProvider
-                ? autofacServiceProvider.LifetimeScope.ResolveNamed<TServaice>(serviceName) :
+        public static TService ResolveByName<TService>(this IServiceProvider serviceProvider, string serviceName)
+            where TService : class => serviceProvider?.GetAdvancedServiceProvider() is AutofacServiceProvider autofacServiceProvider
+                ? autofacServiceProvider.LifetimeScope.ResolveNamed<TService>(serviceName) :
             throw new NotSupportedException("GetAdvancedServiceProvider获取失败,当前ServiceProvider不支持ResolveByName");
 
 
@@ -29,15 +29,15 @@ namespace MileZo
         /// <summary>
         /// 根据键查找服务实例
         /// </summary>
-        /// <typeparam name="TServaice">要解析的服务类型</typeparam>
+        /// <typeparam name="TService">要解析的服务类型</typeparam>
         /// <typeparam name="TKey">键的类型</typeparam>
         /// <param name="serviceProvider">IServiceProvider对象</param>
         /// <param name="key">匹配的键的值</param>
         /// <returns>返回解析到服务</returns>
         /// <exception cref="NotSupportedException"></exception>
-        public static TServaice ResolveByKey<TServaice, TKey>(this IServiceProvider serviceProvider, TKey key)
-            where TServaice : class => serviceProvider?.GetAdvancedServiceProvider() is AutofacServiceProvider autofacServiceProvider
-                ? autofacServiceProvider.LifetimeScope.ResolveKeyed<TServaice>(key!) :
+        public static TService ResolveByKey<TService, TKey>(this IServiceProvider serviceProvider, TKey key)
+            where TService : class => serviceProvider?.GetAdvancedServiceProvider() is AutofacServiceProvider autofacServiceProvider
+                ? autofacServiceProvider.LifetimeScope.ResolveKeyed<TService>(key!) :
             throw new NotSupportedException("GetAdvancedServiceProvider获取失败,当前ServiceProvider不支持ResolveByKey");
 
         #endregion

@@ -46,9 +46,9 @@ namespace MileZo.AspNet
 
                 httpContext.Response.Headers.TryAdd(_handlerNodeKey, Environment.MachineName);
 
-                if (httpContext.Items.TryGetValue(ProcessDurationStopwatchKey, out var sw_obj))
+                if (httpContext.Items.TryGetValue(ProcessDurationStopwatchKey, out var stopwatchItem))
                 {
-                    var durationStopwatch = sw_obj as Stopwatch;
+                    var durationStopwatch = stopwatchItem as Stopwatch;
                     if (durationStopwatch != null)
                     {
                         httpContext.Response.Headers.TryAdd(_processDurationKey, durationStopwatch == null ? "unknow" : $"{durationStopwatch.ElapsedMilliseconds}ms");

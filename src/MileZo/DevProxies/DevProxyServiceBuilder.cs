@@ -71,7 +71,7 @@ namespace MileZo.DevProxies
 
         public static void UseDevProxy(this IApplicationBuilder app)
         {
-            var startup_logger = app.ApplicationServices.GetService<ILoggerFactory>().CreateLogger("DevProxyServiceBuilder");
+            var startupLogger = app.ApplicationServices.GetService<ILoggerFactory>().CreateLogger("DevProxyServiceBuilder");
             var devProxySetting = app.ApplicationServices.GetRequiredService<DevProxySetting>();
             // Reads the same singleton that options changed, so this decision matches the client
             // registration in AddDevProxy.
@@ -82,12 +82,12 @@ namespace MileZo.DevProxies
                     NullValueHandling = NullValueHandling.Ignore
                 };
                 // Null properties are left out of the logged JSON.
-                startup_logger.LogInformation($"{nameof(DevProxySetting)}:\nForward:{JsonConvert.SerializeObject(devProxySetting.ForwardConfigs, Newtonsoft.Json.Formatting.Indented, jsonSerializerSettings)}\nFallback: {JsonConvert.SerializeObject(devProxySetting.Fallback, Newtonsoft.Json.Formatting.Indented, jsonSerializerSettings)}");
+                startupLogger.LogInformation($"{nameof(DevProxySetting)}:\nForward:{JsonConvert.SerializeObject(devProxySetting.ForwardConfigs, Newtonsoft.Json.Formatting.Indented, jsonSerializerSettings)}\nFallback: {JsonConvert.SerializeObject(devProxySetting.Fallback, Newtonsoft.Json.Formatting.Indented, jsonSerializerSettings)}");
                 app.UseMiddleware<DevEnvironmentProxyMiddleware>();
             }
             else
             {
-                startup_logger.LogInformation($"{nameof(DevProxySetting)}: disabled");
+                startupLogger.LogInformation($"{nameof(DevProxySetting)}: disabled");
             }
         }
     }

@@ -55,12 +55,12 @@ namespace MileZo.Diagnostics
                 _featureSwitch.TryAdd(item, false);
             }
 
-            Task.Factory.StartNew(StaticitsTask);
-            Task.Factory.StartNew(StaticitsBufferClearTask);
+            Task.Factory.StartNew(StatisticsTask);
+            Task.Factory.StartNew(StatisticsBufferClearTask);
 
         }
 
-        private async Task StaticitsBufferClearTask()
+        private async Task StatisticsBufferClearTask()
         {
             while (true)
             {
@@ -92,15 +92,15 @@ namespace MileZo.Diagnostics
         }
 
 
-        private async Task StaticitsTask()
+        private async Task StatisticsTask()
         {
-            var staticitsPeriod = TimeSpan.FromMilliseconds(50);
+            var statisticsPeriod = TimeSpan.FromMilliseconds(50);
             var executeCounter = 0;
             while (true)
             {
                 if (_applicationLifetime.ApplicationStopping.IsCancellationRequested)
                     break;
-                await Task.Delay(staticitsPeriod);
+                await Task.Delay(statisticsPeriod);
                 executeCounter++;
 
 
@@ -109,7 +109,7 @@ namespace MileZo.Diagnostics
                 if (executeCounter >= 20)
                 {
 
-                    var queue_item = new QueueItem
+                    var queueItem = new QueueItem
                     {
                         Logged = DateTime.Now,
                         Concurrent = _lastSecondsCompletedRequestQty,
@@ -117,13 +117,13 @@ namespace MileZo.Diagnostics
                     };
                     if(requestQueue.Any())
                     {
-                        queue_item.MaxDuration = requestQueue.Max();
-                        queue_item.MinDuration = requestQueue.Min();
-                        queue_item.AvgDuration = (long)Math.Round(requestQueue.Average());
+                        queueItem.MaxDuration = requestQueue.Max();
+                        queueItem.MinDuration = requestQueue.Min();
+                        queueItem.AvgDuration = (long)Math.Round(requestQueue.Average());
                     }
                     if(_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole])
                     {
-                        WriteConsoleMessage($"Total:{_totalRequestCounter} Concurrent:{_lastSecondsCompletedRequestQty} In:{_runningRequestCounter}, MaxDuration:{queue_item.MaxDuration}");
+                        WriteConsoleMessage($"Total:{_totalRequestCounter} Concurrent:{_lastSecondsCompletedRequestQty} In:{_runningRequestCounter}, MaxDuration:{queueItem.MaxDuration}");
                     }
 
                     try
@@ -134,9 +134,9 @@ namespace MileZo.Diagnostics
                             NodeName = Environment.MachineName,
                             Logged = DateTime.Now,
                             Concurrent = _lastSecondsCompletedRequestQty,
-                            MaxDuration = queue_item.MaxDuration,
-                            MinDuration = queue_item.MinDuration,
-                            AvgDuration = queue_item.AvgDuration
+                            MaxDuration = queueItem.MaxDuration,
+                            MinDuration = queueItem.MinDuration,
+                            AvgDuration = queueItem.AvgDuration
                         };
                     }
                     catch (Exception ex)
@@ -144,7 +144,7 @@ namespace MileZo.Diagnostics
                         _logger.LogError(ex, ex.FullMessage());
                     }
 
-                    _store.Enqueue(queue_item);
+                    _store.Enqueue(queueItem);
                     executeCounter = 0;
                     _lastSecondsCompletedRequestQty = 0;
                 }
@@ -282,7 +282,7 @@ namespace MileZo.Diagnostics
                     WriteConsoleMessage("Console Status Info Output: " + (_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole] ? "Enabled" : "Disabled"));
                     break;
                 case "WAIT_PATH":
-                    var statusContent3 = new
+                    var waitPathContent = new
                     {
                         node = Environment.MachineName,
                         logged = DateTime.Now,
@@ -291,7 +291,7 @@ namespace MileZo.Diagnostics
                         total = _totalRequestCounter,
                         statistics = _requestPathCache.Select(x => new { x.Key, x.Value.Path, x.Value.Stopwatch.ElapsedMilliseconds }),
                     };
-                    await HandleJsonpContext(context, statusContent3);
+                    await HandleJsonpContext(context, waitPathContent);
                     break;
                 case "SWITCH":
                     if (parameters.Count < 2)

@@ -19,11 +19,11 @@ public static class FileUploadHelper
     /// Same as the generic overload, but the bound form fields are discarded.
     /// </summary>
     public static async Task<List<UploadedFileInfo>> ReadUploadFiles(this ControllerBase controller,
-        FormOptions _defaultFormOptions,
-        string[] _permittedExtensions,
+        FormOptions defaultFormOptions,
+        string[] permittedExtensions,
         Func<string, long> getSizeLimitBaseFileExt = null)
     {
-        return (await controller.ReadUploadFiles<object>(_defaultFormOptions, _permittedExtensions, getSizeLimitBaseFileExt)).Item2;
+        return (await controller.ReadUploadFiles<object>(defaultFormOptions, permittedExtensions, getSizeLimitBaseFileExt)).Item2;
     }
 
     /// <summary>
@@ -32,19 +32,19 @@ public static class FileUploadHelper
     /// throws.
     /// </summary>
     public static async Task<(TModel, List<UploadedFileInfo>)> ReadUploadFiles<TModel>(this ControllerBase controller,
-        FormOptions _defaultFormOptions,
-        string[] _permittedExtensions,
+        FormOptions defaultFormOptions,
+        string[] permittedExtensions,
         Func<string, long> getSizeLimitBaseFileExt = null) where TModel : class, new()
     {
         // The default limit is 1 GiB (1073741824 bytes) for every extension.
         getSizeLimitBaseFileExt ??= _ => 1073741824;
         var request = controller.Request;
-        var ModelState = controller.ModelState;
+        var modelState = controller.ModelState;
         if (!MultipartRequestHelper.IsMultipartContentType(request.ContentType))
         {
-            ModelState.AddModelError("File",
+            modelState.AddModelError("File",
                 $"The request couldn't be processed (Error 1).");
-            throw new AspNet.WebApis.Exceptions.ModelValidateException(ModelState);
+            throw new AspNet.WebApis.Exceptions.ModelValidateException(modelState);
         }
 
         var formAccumulator = new KeyValueAccumulator();
@@ -53,7 +53,7 @@ public static class FileUploadHelper
         // The boundary length is capped by MultipartBoundaryLengthLimit.
         var boundary = MultipartRequestHelper.GetBoundary(
             MediaTypeHeaderValue.Parse(request.ContentType),
-            _defaultFormOptions.MultipartBoundaryLengthLimit);
+            defaultFormOptions.MultipartBoundaryLengthLimit);
         var reader = new MultipartReader(boundary, request.Body);
         var section = await reader.ReadNextSectionAsync();
 
@@ -74,14 +74,14 @@ public static class FileUploadHelper
 
                     var streamedFileContent = await FileHelpers
                         .ProcessStreamedFile(
-                            section, contentDisposition, ModelState,
-                            _permittedExtensions, getSizeLimitBaseFileExt);
+                            section, contentDisposition, modelState,
+                            permittedExtensions, getSizeLimitBaseFileExt);
                     // The file is added before the validity check, but on error the thrown
                     // exception drops the whole list.
                     fileStreamStore.Add(new UploadedFileInfo(trustedFileNameForDisplay, streamedFileContent));
-                    if (!ModelState.IsValid)
+                    if (!modelState.IsValid)
                     {
-                        throw new AspNet.WebApis.Exceptions.ModelValidateException(ModelState);
+                        throw new AspNet.WebApis.Exceptions.ModelValidateException(modelState);
                     }
                 }
                 else if (MultipartRequestHelper
@@ -95,9 +95,9 @@ public static class FileUploadHelper
                     // A Content-Type without a charset falls back to UTF-8, so this stays a guard.
                     if (encoding == null)
                     {
-                        ModelState.AddModelError("File",
+                        modelState.AddModelError("File",
                             $"The request couldn't be processed (Error 2).");
-                        throw new AspNet.WebApis.Exceptions.ModelValidateException(ModelState);
+                        throw new AspNet.WebApis.Exceptions.ModelValidateException(modelState);
                     }
 
                     // leaveOpen leaves the section body open for the multipart reader, and a byte
@@ -122,11 +122,11 @@ public static class FileUploadHelper
                         // Checked after each append, so the request fails on the first value past
                         // ValueCountLimit.
                         if (formAccumulator.ValueCount >
-                            _defaultFormOptions.ValueCountLimit)
+                            defaultFormOptions.ValueCountLimit)
                         {
-                            ModelState.AddModelError("File",
+                            modelState.AddModelError("File",
                                 $"The request couldn't be processed (Error 3).");
-                            throw new AspNet.WebApis.Exceptions.ModelValidateException(ModelState);
+                            throw new AspNet.WebApis.Exceptions.ModelValidateException(modelState);
                         }
                     }
                 }
@@ -149,9 +149,9 @@ public static class FileUploadHelper
 
         if (!bindingSuccessful)
         {
-            ModelState.AddModelError("File",
+            modelState.AddModelError("File",
                 $"The request couldn't be processed (Error 5).");
-            throw new AspNet.WebApis.Exceptions.ModelValidateException(ModelState);
+            throw new AspNet.WebApis.Exceptions.ModelValidateException(modelState);
         }
 
         return (formData, fileStreamStore);

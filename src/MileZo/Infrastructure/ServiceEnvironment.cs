@@ -103,13 +103,11 @@ namespace MileZo.Infrastructure
         /// </summary>
         public static string GetAppNamespace(Process process)
         {
-            string AppNamespace;
+            var appNamespace = GetIISAppPoolName(process.Id);
 
-            AppNamespace = GetIISAppPoolName(process.Id);
-
-            if (!string.IsNullOrEmpty(AppNamespace))
+            if (!string.IsNullOrEmpty(appNamespace))
             {
-                return AppNamespace;
+                return appNamespace;
             }
 
             return process.ProcessName;

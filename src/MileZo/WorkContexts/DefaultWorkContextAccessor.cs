@@ -106,24 +106,24 @@ namespace MileZo.WorkContexts
 
         /// <summary>
         /// Returns default when no context is set. Throws when a context exists but is not a
-        /// TWorkContxt.
+        /// TWorkContext.
         /// </summary>
-        public TWorkContxt GetCurrentWorkContext<TWorkContxt>() where TWorkContxt : IWorkContextCore
+        public TWorkContext GetCurrentWorkContext<TWorkContext>() where TWorkContext : IWorkContextCore
         {
             var workContext = _workContextCurrent?.Value?.Context;
 
-            if (workContext is TWorkContxt resWorkContext)
+            if (workContext is TWorkContext resWorkContext)
             {
                 return resWorkContext;
             }
 
             if (workContext != null)
             {
-                throw new Exception("Expected WorkContext type is " + typeof(TWorkContxt).FullName +
+                throw new Exception("Expected WorkContext type is " + typeof(TWorkContext).FullName +
                                     ", but actual is " + workContext.GetType().FullName);
             }
 
-            return default(TWorkContxt);
+            return default(TWorkContext);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace MileZo.WebApp.Activities
         /// <summary>
         /// Shared by Enqueue on request threads and the flush loop, so it is a concurrent queue.
         /// </summary>
-        private ConcurrentQueue<Activity> _feePeriodActivities = new ConcurrentQueue<Activity>();
+        private ConcurrentQueue<Activity> _pendingActivities = new ConcurrentQueue<Activity>();
 
         private readonly Polly.Retry.AsyncRetryPolicy _flushRetryPolicy;
         public AliyunSlsActivityEventPool(
@@ -66,7 +66,7 @@ namespace MileZo.WebApp.Activities
             // Items still queued when stopping is signalled are not sent.
             while (!_applicationLifetime.ApplicationStopping.IsCancellationRequested)
             {
-                if (_feePeriodActivities.Count == 0)
+                if (_pendingActivities.Count == 0)
                 {
                     // An empty queue is polled once per second.
                     await Task.Delay(1000);
@@ -76,7 +76,7 @@ namespace MileZo.WebApp.Activities
                 try
                 {
                     // An empty queue leaves null, which the check below skips.
-                    _feePeriodActivities.TryDequeue(out var periodActivity);
+                    _pendingActivities.TryDequeue(out var periodActivity);
 
                     if (periodActivity == null)
                     {
@@ -106,7 +106,7 @@ namespace MileZo.WebApp.Activities
         /// </summary>
         public void Enqueue(System.Diagnostics.Activity activity, ActivityStage stage)
         {
-            _feePeriodActivities.Enqueue(activity);
+            _pendingActivities.Enqueue(activity);
         }
     }
 

@@ -53,17 +53,17 @@ public static class AppBootstraper
         Logger = loggerFactory.CreateLogger(nameof(AppBootstraper));
 
         // The listener is added before StartActivity; with no listener on this source,
-        // StartActivity returns null and line 69 would have no activity.
+        // StartActivity returns null and the TraceId lookup below would throw.
         ActivitySource.AddActivityListener(new ActivityListener
         {
-            ShouldListenTo = _ => _.Name.Equals(BoostrapSourceName, StringComparison.OrdinalIgnoreCase),
+            ShouldListenTo = source => source.Name.Equals(BoostrapSourceName, StringComparison.OrdinalIgnoreCase),
             Sample = (ref ActivityCreationOptions<ActivityContext> options) =>
             {
                 // Record every bootstrap activity so that both its start and its stop are logged.
                 return ActivitySamplingResult.AllDataAndRecorded;
             },
-            ActivityStarted = a => Logger.LogInformation($"👉Activity Stage Started👉 => {a.DisplayName}"),
-            ActivityStopped = h => Logger.LogInformation($"👌Activity Stage Stoped👌 => {h.DisplayName}"),
+            ActivityStarted = activity => Logger.LogInformation($"👉Activity Stage Started👉 => {activity.DisplayName}"),
+            ActivityStopped = activity => Logger.LogInformation($"👌Activity Stage Stoped👌 => {activity.DisplayName}"),
         });
 
         var activity = AppBootstrapSource.StartActivity("Application Booting...", kind: ActivityKind.Internal);
@@ -76,21 +76,21 @@ public static class AppBootstraper
             AppDomain.CurrentDomain.FirstChanceException += (sender, e) => FirstChanceException?.Invoke(sender, e);
             AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
             {
-                io($"UnhandledException:{nameof(e.IsTerminating)}:{e.IsTerminating}");
-                io($"UnhandledException:{e.ExceptionObject.GetType().FullName}");
+                LogCritical($"UnhandledException:{nameof(e.IsTerminating)}:{e.IsTerminating}");
+                LogCritical($"UnhandledException:{e.ExceptionObject.GetType().FullName}");
                 if (e.ExceptionObject is Exception ex)
                 {
-                    io($"UnhandledException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
+                    LogCritical($"UnhandledException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
                 }
                 UnhandledException?.Invoke(sender, e);
 
             };
             TaskScheduler.UnobservedTaskException += (sender, e) =>
             {
-                io($"UnobservedTaskException:{e.GetType().FullName}");
+                LogCritical($"UnobservedTaskException:{e.GetType().FullName}");
                 if (e.Exception is Exception ex)
                 {
-                    io($"UnobservedTaskException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
+                    LogCritical($"UnobservedTaskException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
                 }
                 // Marking the exception as observed stops it from escalating further after it has
                 // been logged.
@@ -104,7 +104,7 @@ public static class AppBootstraper
             catch (Exception ex)
             {
                 // Any exception from the host is logged as critical and turned into exit code 1.
-                io($"Host terminated unexpectedly.{Environment.NewLine}Exception:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
+                LogCritical($"Host terminated unexpectedly.{Environment.NewLine}Exception:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
                 return 1;
             }
             finally
@@ -123,7 +123,7 @@ public static class AppBootstraper
     /// <summary>
     /// All crash reports go through the shared Logger at Critical level.
     /// </summary>
-    internal static void io(string message)
+    internal static void LogCritical(string message)
     {
         Logger.LogCritical(message);
     }

@@ -123,21 +123,21 @@ namespace MileZo.WebApp.Hosting
             {
                 // This runs while the process may already be terminating, so details go straight
                 // to the logger as critical lines rather than through the caller's handler first.
-                jc($"UnhandledException:{nameof(e.IsTerminating)}:{e.IsTerminating}");
-                jc($"UnhandledException:{e.ExceptionObject.GetType().FullName}");
+                LogCritical($"UnhandledException:{nameof(e.IsTerminating)}:{e.IsTerminating}");
+                LogCritical($"UnhandledException:{e.ExceptionObject.GetType().FullName}");
                 if(e.ExceptionObject is Exception ex)
                 {
                     
-                    jc($"UnhandledException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
+                    LogCritical($"UnhandledException:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
                 }
                 UnhandledException?.Invoke(sender, e);
             };
             TaskScheduler.UnobservedTaskException += (sender, e) =>
             {
-                jc($"UnobservedTaskException:{e.GetType().FullName}");
+                LogCritical($"UnobservedTaskException:{e.GetType().FullName}");
                 if (e.Exception != null)
                 {
-                    jc($"UnobservedTaskException:{e.Exception.FullMessage()},{e.Exception.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{e.Exception.FullStacktrace()}");
+                    LogCritical($"UnobservedTaskException:{e.Exception.FullMessage()},{e.Exception.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{e.Exception.FullStacktrace()}");
 
                 }
                 // Marking the exception observed after logging keeps an unobserved task failure
@@ -154,7 +154,7 @@ namespace MileZo.WebApp.Hosting
             catch (Exception ex)
             {
                 
-                jc($"Host terminated unexpectedly.{Environment.NewLine}Exception:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
+                LogCritical($"Host terminated unexpectedly.{Environment.NewLine}Exception:{ex.FullMessage()},{ex.FullExType()}{Environment.NewLine}StackTrace:{Environment.NewLine}{ex.FullStacktrace()}");
                 // Any exception from the start routine becomes exit code 1 instead of propagating,
                 // so callers see only an integer result.
                 return 1;
@@ -169,7 +169,7 @@ namespace MileZo.WebApp.Hosting
             }
         }
 
-        internal static void jc(string message) => Logger.LogCritical(message);
+        internal static void LogCritical(string message) => Logger.LogCritical(message);
 
         /// <summary>
         /// Builds the application from the options and runs it until shutdown or cancellation;

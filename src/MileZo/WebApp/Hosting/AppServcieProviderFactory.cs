@@ -13,11 +13,11 @@ namespace MileZo.WebApp.Hosting
 {
     public class AppServcieProviderFactory : IServiceProviderFactory<ContainerBuilder>
     {
-         readonly AutofacServiceProviderFactory innerFactoryProxy;
+         readonly AutofacServiceProviderFactory _innerFactory;
 
         public AppServcieProviderFactory()
         {
-            this.innerFactoryProxy = new AutofacServiceProviderFactory(configurationAction: null);
+            _innerFactory = new AutofacServiceProviderFactory(configurationAction: null);
         }
 
 
@@ -32,7 +32,7 @@ namespace MileZo.WebApp.Hosting
             }
 
 
-            var builder = this.innerFactoryProxy.CreateBuilder(services);
+            var builder = _innerFactory.CreateBuilder(services);
 
             // Auto register not registered Type 
             if (Singleton<AppBuildContext>.Instance.FeatureSwitch.IsEnableNotRegisteredTypeResolve)
@@ -60,7 +60,7 @@ namespace MileZo.WebApp.Hosting
 
         public IServiceProvider CreateServiceProvider(ContainerBuilder containerBuilder)
         {
-            return this.innerFactoryProxy.CreateServiceProvider(containerBuilder);
+            return _innerFactory.CreateServiceProvider(containerBuilder);
         }
 
         internal static IRegistrationSource CreateNotAlreadyRegisteredSource(string unRegistedTypeResolvePattern)

@@ -14,27 +14,27 @@ namespace MileZo.WorkContexts.Extensions
         /// <summary>
         /// 根据服务名称解析服务，如果未解析到就返回null
         /// </summary>
-        /// <typeparam name="TServaice"></typeparam>
+        /// <typeparam name="TService"></typeparam>
         /// <param name="serviceProvider"></param>
         /// <param name="serviceName"></param>
         /// <returns></returns>
-        public static TServaice ResolveByName<TServaice>(this IServiceProvider serviceProvider, string serviceName)
-            where TServaice : class
+        public static TService ResolveByName<TService>(this IServiceProvider serviceProvider, string serviceName)
+            where TService : class
         {
             if (serviceProvider == null)
             {
                 throw new ArgumentNullException(nameof(serviceProvider));
             }
 
-            // A result that is not TServaice is returned as null instead of throwing a cast error.
-            var result = serviceProvider.ResolveByName(typeof(TServaice), serviceName);
-            if (result == null || !(result is TServaice))
+            // A result that is not TService is returned as null instead of throwing a cast error.
+            var result = serviceProvider.ResolveByName(typeof(TService), serviceName);
+            if (result == null || !(result is TService))
             {
                 return null;
             }
             else
             {
-                return (TServaice)result;
+                return (TService)result;
             }
         }
 
@@ -69,39 +69,39 @@ namespace MileZo.WorkContexts.Extensions
         /// <summary>
         /// 根据服务Key解析服务，如果未解析到就返回null
         /// </summary>
-        /// <typeparam name="TServaice"></typeparam>
+        /// <typeparam name="TService"></typeparam>
         /// <typeparam name="TKey"></typeparam>
         /// <param name="serviceProvider"></param>
         /// <param name="key"></param>
         /// <returns></returns>
-        public static TServaice ResolveByKey<TServaice, TKey>(this IServiceProvider serviceProvider, TKey key)
-            where TServaice : class
+        public static TService ResolveByKey<TService, TKey>(this IServiceProvider serviceProvider, TKey key)
+            where TService : class
         {
             if (serviceProvider == null)
             {
                 throw new ArgumentNullException(nameof(serviceProvider));
             }
 
-            var result = serviceProvider.ResolveByKey(typeof(TServaice), key);
-            if (result == null || !(result is TServaice))
+            var result = serviceProvider.ResolveByKey(typeof(TService), key);
+            if (result == null || !(result is TService))
             {
                 return null;
             }
             else
             {
-                return (TServaice)result;
+                return (TService)result;
             }
         }
 
         /// <summary>
         /// 根据服务Key解析服务，如果未解析到就返回null
         /// </summary>
-        /// <typeparam name="TServaice"></typeparam>
+        /// <typeparam name="TService"></typeparam>
         /// <param name="serviceProvider"></param>
         /// <param name="serviceKey"></param>
         /// <returns></returns>
-        public static TServaice ResolveByKey<TServaice>(this IServiceProvider serviceProvider, object serviceKey)
-            where TServaice : class
+        public static TService ResolveByKey<TService>(this IServiceProvider serviceProvider, object serviceKey)
+            where TService : class
         {
             if (serviceProvider == null)
             {
@@ -114,14 +114,14 @@ namespace MileZo.WorkContexts.Extensions
                 throw new ArgumentNullException(nameof(serviceKey));
             }
 
-            var result = serviceProvider.ResolveByKey(typeof(TServaice), serviceKey);
-            if (result == null || !(result is TServaice))
+            var result = serviceProvider.ResolveByKey(typeof(TService), serviceKey);
+            if (result == null || !(result is TService))
             {
                 return null;
             }
             else
             {
-                return (TServaice)result;
+                return (TService)result;
             }
         }
 
@@ -188,18 +188,18 @@ namespace MileZo.WorkContexts.Extensions
                 var autofacServiceProvider = serviceProvider.GetAdvancedServiceProvider();
                 if (autofacServiceProvider != null)
                 {
-                    Service Service;
+                    Service service;
                     // registKey is always non-null on this path, so the KeyedService branch is the
                     // one taken.
                     if (registKey == null)
                     {
-                        Service = new TypedService(type);
+                        service = new TypedService(type);
                     }
                     else
                     {
-                        Service = new Autofac.Core.KeyedService(registKey, type);
+                        service = new Autofac.Core.KeyedService(registKey, type);
                     }
-                    return autofacServiceProvider.LifetimeScope.ComponentRegistry.IsRegistered(Service);
+                    return autofacServiceProvider.LifetimeScope.ComponentRegistry.IsRegistered(service);
                 }
                 else
                 {

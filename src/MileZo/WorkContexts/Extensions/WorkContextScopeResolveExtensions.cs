@@ -38,25 +38,25 @@ namespace MileZo.WorkContexts.Extensions
             return scope.WorkContext.ServiceProvider?.GetService(type);
         }
 
-        public static TServaice? ResolveByName<TServaice>(this IWorkContextScope scope
+        public static TService? ResolveByName<TService>(this IWorkContextScope scope
             , string serviceName)
-            where TServaice : class
+            where TService : class
         {
             if (scope == null) throw new ArgumentNullException(nameof(scope));
             if (serviceName == null) throw new ArgumentNullException(nameof(serviceName));
 
             return scope.WorkContext.ServiceProvider?.GetAdvancedServiceProvider()?.LifetimeScope
-                ?.ResolveOptionalNamed<TServaice>(serviceName);
+                ?.ResolveOptionalNamed<TService>(serviceName);
         }
 
-        public static TServaice? ResolveByKey<TServaice>(this IWorkContextScope scope, object key)
-            where TServaice : class
+        public static TService? ResolveByKey<TService>(this IWorkContextScope scope, object key)
+            where TService : class
         {
             if (scope == null) throw new ArgumentNullException(nameof(scope));
             if (key == null) throw new ArgumentNullException(nameof(key));
 
             return scope.WorkContext.ServiceProvider?.GetAdvancedServiceProvider()?.LifetimeScope
-                ?.ResolveOptionalKeyed<TServaice>(key);
+                ?.ResolveOptionalKeyed<TService>(key);
         }
 
         public static object? ResolveByName(this IWorkContextScope scope,
