@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Distributed;
 using Newtonsoft.Json;
@@ -18,7 +17,7 @@ namespace MileZo.Caching
         /// runs again on the next call.
         /// </summary>
         public static async Task<TResult> GetOrCreateObjectAsync<TResult>(
-                   this IDistributedCache _memoryCache,
+                   this IDistributedCache distributedCache,
                     string key,
                     Func<DistributedCacheEntryOptions, Task<TResult>> func,
                     bool isIgnoreCache = false)
@@ -29,7 +28,7 @@ namespace MileZo.Caching
             {
                 // A missing key is told by the stored string, since default(TResult) of a value type
                 // is not null.
-                var json = await _memoryCache.GetStringAsync(key);
+                var json = await distributedCache.GetStringAsync(key);
                 var result = json == null ? default : JsonConvert.DeserializeObject<TResult>(json);
                 if (json != null && result != null)
                 {
@@ -40,7 +39,7 @@ namespace MileZo.Caching
             var fetchedResult = await func(cacheOptions);
             if (fetchedResult != null)
             {
-                await SetObjectAsync(_memoryCache, key, fetchedResult, cacheOptions);
+                await SetObjectAsync(distributedCache, key, fetchedResult, cacheOptions);
             }
 
             return fetchedResult;
@@ -102,13 +101,11 @@ namespace MileZo.Caching
         public static void SetObject<T>(this IDistributedCache self, string key, Action<T> setup, DistributedCacheEntryOptions options = null)
         where T : class, new()
         {
-            var typeInfo = typeof(T).GetTypeInfo();
-
             T obj;
             var json = self.GetString(key);
             if (json == null)
             {
-                obj = (T)new T();
+                obj = new T();
             }
             else
             {
@@ -135,13 +132,11 @@ namespace MileZo.Caching
         public static void SetObject<T>(this IDistributedCache self, string key, Func<T, T> setup, DistributedCacheEntryOptions options = null)
         where T : struct
         {
-            var typeInfo = typeof(T).GetTypeInfo();
-
             T obj;
             var json = self.GetString(key);
             if (json == null)
             {
-                obj = (T)new T();
+                obj = new T();
             }
             else
             {
@@ -168,13 +163,11 @@ namespace MileZo.Caching
         public static async Task SetObjectAsync<T>(this IDistributedCache self, string key, Action<T> setup, DistributedCacheEntryOptions options = null)
            where T : class, new()
         {
-            var typeInfo = typeof(T).GetTypeInfo();
-
             T obj;
             var json = await self.GetStringAsync(key);
             if (json == null)
             {
-                obj = (T)new T();
+                obj = new T();
             }
             else
             {
@@ -200,13 +193,11 @@ namespace MileZo.Caching
         public static async Task SetObjectAsync<T>(this IDistributedCache self, string key, Func<T, T> setup, DistributedCacheEntryOptions options = null)
         where T : struct
         {
-            var typeInfo = typeof(T).GetTypeInfo();
-
             T obj;
             var json = await self.GetStringAsync(key);
             if (json == null)
             {
-                obj = (T)new T();
+                obj = new T();
             }
             else
             {

@@ -60,7 +60,7 @@ namespace MileZo.WorkContexts
 
         public static WorkContextTraceTable Instance => _instance;
 
-        private static readonly Regex IgnoreNamespacePatterh = new Regex(@"^System|^Microsoft|^MileZo.WorkContexts.Extensions.WorkContextScopeCreateExtensions|^MileZo.WorkContexts.WorkContextTraceTable", RegexOptions.Compiled);
+        private static readonly Regex IgnoreNamespacePattern = new Regex(@"^System|^Microsoft|^MileZo.WorkContexts.Extensions.WorkContextScopeCreateExtensions|^MileZo.WorkContexts.WorkContextTraceTable", RegexOptions.Compiled);
         private static readonly Regex IgnoreMethodNamePattern = new Regex(@"^lambda", RegexOptions.Compiled);
 
 
@@ -80,7 +80,7 @@ namespace MileZo.WorkContexts
             {
                 // The stopping token only prevents the tasks from starting; the loops themselves
                 // never observe it.
-                Task.Factory.StartNew(StaticitsTask, lifetime.ApplicationStopping, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                Task.Factory.StartNew(StatisticsTask, lifetime.ApplicationStopping, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 Task.Factory.StartNew(BufferClearTask, lifetime.ApplicationStopping, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
 
@@ -97,8 +97,7 @@ namespace MileZo.WorkContexts
             ICollection<WorkContextMonitorInfo> infos;
             if (predicate != null)
             {
-                var filteredInfos = WorkContexts.Values.Where(predicate).ToList();
-                infos = filteredInfos;
+                infos = WorkContexts.Values.Where(predicate).ToList();
             }
             else
             {
@@ -139,7 +138,7 @@ namespace MileZo.WorkContexts
                 var methodBase = st.GetFrame(i).GetMethod();
                 // Skips framework frames, lambdas and this library's own helpers so the trace
                 // shows only caller code.
-                if (methodBase == null || methodBase.Name.IsNullOrEmpty() || IgnoreMethodNamePattern.IsMatch(methodBase.Name) || methodBase.DeclaringType == null || methodBase.DeclaringType.FullName.IsNullOrEmpty() || IgnoreNamespacePatterh.IsMatch(methodBase.DeclaringType.FullName))
+                if (methodBase == null || methodBase.Name.IsNullOrEmpty() || IgnoreMethodNamePattern.IsMatch(methodBase.Name) || methodBase.DeclaringType == null || methodBase.DeclaringType.FullName.IsNullOrEmpty() || IgnoreNamespacePattern.IsMatch(methodBase.DeclaringType.FullName))
                 {
                     continue;
                 }
@@ -189,15 +188,15 @@ namespace MileZo.WorkContexts
         }
 
         // 后台统计任务
-        private async Task StaticitsTask()
+        private async Task StatisticsTask()
         {
             while (true)
             {
                 // Exchange reads and resets atomically, so each sample holds exactly the events of
                 // the last interval.
-                var inc = Interlocked.Exchange(ref _inQps, 0);
-                var oug = Interlocked.Exchange(ref _outQps, 0);
-                _store.Enqueue(new QpsItem() { Logged = DateTime.Now, In = inc, Out = oug });
+                var inCount = Interlocked.Exchange(ref _inQps, 0);
+                var outCount = Interlocked.Exchange(ref _outQps, 0);
+                _store.Enqueue(new QpsItem() { Logged = DateTime.Now, In = inCount, Out = outCount });
                 await Task.Delay(1000);
             }
         }

@@ -69,7 +69,7 @@ namespace MileZo.AspNet.ClientAppServices
             {
                 var staticFileOptions = new StaticFileOptions
                 {
-                    RequestPath = (PathString) clientApp.PublicPath
+                    RequestPath = clientApp.PublicPath
                 };
                 
                 if (spaOptions.OverrideDefaultStaticFileOptions)

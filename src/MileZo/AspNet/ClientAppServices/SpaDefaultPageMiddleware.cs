@@ -82,8 +82,7 @@ namespace MileZo.AspNet.ClientAppServices
                                   $"'{options.DefaultPage}' because it was not found, and no other middleware " +
                                   "handled the request.\n";
 
-                var environment =
-                    (IWebHostEnvironment) context.RequestServices.GetService(typeof(IWebHostEnvironment));
+                var environment = context.RequestServices.GetService<IWebHostEnvironment>();
                 // Production adds a hint to publish or build the client app; other environments
                 // get only the main message.
                 if (environment != null && environment.IsProduction())

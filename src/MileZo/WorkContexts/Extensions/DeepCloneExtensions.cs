@@ -41,10 +41,8 @@ namespace MileZo.WorkContexts.Extensions
                 return default;
             }
 
-            var jsonSetting = Newtonsoft.Json.JsonConvert.SerializeObject(source);
-            var result = (T)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonSetting, source.GetType());
-
-            return result;
+            var json = Newtonsoft.Json.JsonConvert.SerializeObject(source);
+            return (T)Newtonsoft.Json.JsonConvert.DeserializeObject(json, source.GetType());
         }
     }
 }

@@ -41,9 +41,7 @@ namespace MileZo.WorkContexts.Extensions
 
             var isForceRenewHolder = isForceCreateNewWorkContextHolder || (!isForceCreateNewWorkContextHolder && parentWorkContext == null);
 
-            var scope = CreateScopeWithWorkContextInternal(parentWorkContext, rootServiceProvider, isForceRenewHolder , inheritFlag  , propertiesAssignMode  , scopeName);
-            
-            return scope;
+            return CreateScopeWithWorkContextInternal(parentWorkContext, rootServiceProvider, isForceRenewHolder , inheritFlag  , propertiesAssignMode  , scopeName);
         }
         
         public static IWorkContextCore InitWorkContextOnCurrentScope(this IServiceProvider serviceProvider, string? scopeName = null)
