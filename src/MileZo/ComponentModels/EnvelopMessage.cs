@@ -31,7 +31,7 @@ namespace MileZo.ComponentModels
 
     public class EnvelopMessage<T> : EnvelopMessage
     {
-        public EnvelopMessage(T data) : base(200)
+        public EnvelopMessage(T data) : base(StatusCodes.Status200OK)
         {
             Data = data;
         }

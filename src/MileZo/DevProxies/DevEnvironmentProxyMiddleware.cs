@@ -87,7 +87,7 @@ namespace MileZo.DevProxies
         {
             // The named client lets its handler and timeouts be configured separately from other
             // HttpClient uses.
-            return _httpClientFactory.CreateClient("dev_env_forward_host");
+            return _httpClientFactory.CreateClient(DevProxyServiceBuilder.DEV_ENVIRONMENT_FORWARD_HOST_HTTP_CLIENT_NAME);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace MileZo.Diagnostics
             using var writer = new StringWriter();
             page.WriteTo(writer, HtmlEncoder.Default);
             context.Response.ContentType = "text/html";
-            context.Response.StatusCode = 200;
+            context.Response.StatusCode = StatusCodes.Status200OK;
             await context.Response.WriteAsync(writer.ToString(), context.RequestAborted);
 
         }

@@ -219,17 +219,17 @@ namespace MileZo.Diagnostics
             catch (BadHttpRequestException ex)
             {
                 _logger.LogError(ex, $"URL:[{requestPath}]处理时BadHttpRequestException; {ex.FullMessage()} StackTrace:{ex.FullStacktrace()}");
-                await DisplayError(context, 200, ex);
+                await DisplayError(context, StatusCodes.Status200OK, ex);
             }
             catch (TaskCanceledException ex)
             {
                 _logger.LogError($"URL:[{requestPath}]出现TaskCanceledException异常, Msg:{ex.FullMessage()}, StackTrace: {ex.FullStacktrace()}");
-                await DisplayError(context, 200, ex);
+                await DisplayError(context, StatusCodes.Status200OK, ex);
             }
             catch (Exception ex)
             {
                 _logger.LogError($"URL:[{requestPath}]出现非预期的异常,ExType:{ex.FullExType()}, Msg:{ex.FullMessage()}, StackTrace: {ex.FullStacktrace()}");
-                await DisplayError(context, 200, ex);
+                await DisplayError(context, StatusCodes.Status200OK, ex);
             }
             finally
             {
@@ -347,7 +347,7 @@ namespace MileZo.Diagnostics
             context.Response.OnStarting(async (state) =>
             {
                 var httpContext = (HttpContext)state;
-                httpContext.Response.StatusCode = 200;
+                httpContext.Response.StatusCode = StatusCodes.Status200OK;
                 httpContext.Response.ContentType = "application/json; charset=utf-8";
                 await Task.CompletedTask;
             }, context);

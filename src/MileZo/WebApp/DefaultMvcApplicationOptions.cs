@@ -62,7 +62,7 @@ namespace MileZo.WebApp
                     options.ValueCountLimit = int.MaxValue; //max form count
                     options.ValueLengthLimit = int.MaxValue; //max form value length
                     options.KeyLengthLimit = int.MaxValue; //max form key length
-                    options.MultipartBodyLengthLimit = 2147483647;
+                    options.MultipartBodyLengthLimit = int.MaxValue;
                     options.MultipartBoundaryLengthLimit = int.MaxValue;
                 });
                 

@@ -35,13 +35,13 @@ public sealed class ApiEnvelopeAuthorizationMiddlewareResultHandler : IAuthoriza
         // envelope body.
         if (authorizeResult.Challenged)
         {
-            await WriteEnvelopeAsync(context, 401, "Unauthorized", "The current request has not been authenticated.");
+            await WriteEnvelopeAsync(context, StatusCodes.Status401Unauthorized, "Unauthorized", "The current request has not been authenticated.");
             return;
         }
 
         if (authorizeResult.Forbidden)
         {
-            await WriteEnvelopeAsync(context, 403, "Forbidden", "The current request is not authorized to access this resource.");
+            await WriteEnvelopeAsync(context, StatusCodes.Status403Forbidden, "Forbidden", "The current request is not authorized to access this resource.");
             return;
         }
 

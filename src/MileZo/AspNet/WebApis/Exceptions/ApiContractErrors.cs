@@ -78,7 +78,7 @@ public static class ApiContractErrors
     /// <param name="detail">详细信息放在Body中</param>
     /// <returns></returns>
     public static ApiContractException TooManyRequests(string msg, string detail) =>
-        new(429, msg, detail);
+        new(StatusCodes.Status429TooManyRequests, msg, detail);
 
     /// <summary>
     /// 500 - InternalServerError

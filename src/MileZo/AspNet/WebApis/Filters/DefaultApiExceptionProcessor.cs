@@ -82,9 +82,9 @@ public class DefaultApiExceptionProcessor : IApiExceptionProcessor
 	{
 		processContext.IsOutputToLogger = false;
 		// Cancellation usually means the client went away, so it is not logged.
-		processContext.HttpStatusCode = 499; // Client Closed Request
+		processContext.HttpStatusCode = StatusCodes.Status499ClientClosedRequest;
 
-		return new EnvelopMessage<object>(499, "请求已取消", exception.Message);
+		return new EnvelopMessage<object>(StatusCodes.Status499ClientClosedRequest, "请求已取消", exception.Message);
 	}
 
 	protected virtual EnvelopMessage ProcessException(ModelValidateException exception, ExceptionProcessContext processContext)
@@ -119,7 +119,7 @@ public class DefaultApiExceptionProcessor : IApiExceptionProcessor
 		processContext.HttpStatusCode = StatusCodes.Status500InternalServerError;
 
 		// Database details are neither sent to the client nor logged here.
-		return new EnvelopMessage<object>(500, "数据库访问异常", "数据库访问异常");
+		return new EnvelopMessage<object>(StatusCodes.Status500InternalServerError, "数据库访问异常", "数据库访问异常");
 	}
 
 	protected virtual EnvelopMessage ProcessException(SystemException exception, ExceptionProcessContext processContext)
